@@ -1,0 +1,10 @@
+using Brinevex.Data.SQLite;
+using Brinevex.Pos.Core.Models.Reporting;
+using System.Data.SQLite;
+
+namespace Brinevex.Storage.Local.Data.RowMappers.Reporting
+{
+    public partial class ProductGroupsChartItemRowMapper : IRowMapper<ChartItem>
+    {
+    }
+}
