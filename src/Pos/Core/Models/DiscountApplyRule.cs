@@ -1,0 +1,7 @@
+namespace Brinevex.Pos.Core.Models
+{
+    public enum DiscountApplyRule
+    {
+        Default = 0
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brinevex.Pos.Core.Models
+{
+    public enum EditorType
+    {
+        Default = 0,
+        Inventory = 1,
+        InventoryCount = Inventory
+    }
+}

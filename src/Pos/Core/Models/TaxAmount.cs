@@ -1,0 +1,9 @@
+namespace Brinevex.Pos.Core.Models
+{
+    public class TaxAmount
+    {
+        public Tax Tax { get; set; }
+
+        public decimal Value { get; set; }
+    }
+}
