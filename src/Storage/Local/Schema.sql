@@ -319,6 +319,15 @@ CREATE TABLE Stock (
     PRIMARY KEY (ProductId, WarehouseId)   -- one row per product and warehouse
 );
 
+-- ---------------------------------------------------------------- promotions
+CREATE TABLE Promotion (
+    Id        INTEGER PRIMARY KEY AUTOINCREMENT,
+    Name      TEXT     NOT NULL,
+    Discount  NUMERIC  NOT NULL,       -- percent off every sale
+    StartDate DATETIME NOT NULL,
+    EndDate   DATETIME NOT NULL
+);
+
 -- ---------------------------------------------------------------- seed rows
 INSERT INTO Warehouse (Id, Name) VALUES (1, 'Main warehouse');
 

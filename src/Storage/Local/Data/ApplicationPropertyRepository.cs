@@ -3,7 +3,6 @@ using System;
 using System.Data.Common;
 using System.Data.SQLite;
 using Brinevex.Pos.Core.Models;
-using Brinevex.Storage.Local.Data.Extensions;
 
 namespace Brinevex.Storage.Local.Data
 {

@@ -201,6 +201,10 @@ namespace Brinevex.Storage.Local.Data
             GET_DOCUMENT_TAX_AMOUNTS = "SELECT T.Id, T.Code, T.Name, T.Rate, T.IsFixed, T.IsTaxOnTotal, SUM(DIT.Amount) FROM DocumentItem DI INNER JOIN DocumentItemTax DIT ON DIT.DocumentItemId = DI.Id INNER JOIN Tax T ON T.Id = DIT.TaxId WHERE DI.DocumentId=:Id GROUP BY T.Id",
             CLOSE_OPEN_PAYMENTS = "UPDATE Payment SET ZReportId = :Id WHERE ZReportId IS NULL";
 
+        private static readonly string
+            SELECT_NEXT_DOCUMENT_ID = "SELECT MIN(Id) FROM Document WHERE Id > :Id",
+            SELECT_PREVIOUS_DOCUMENT_ID = "SELECT MAX(Id) FROM Document WHERE Id < :Id";
+
         private static readonly RowMappers.DocumentExtractor documentExtractor = new RowMappers.DocumentExtractor();
         private static readonly RowMappers.ShiftReportDataExtractor shiftReportExtractor = new RowMappers.ShiftReportDataExtractor();
         private static readonly RowMappers.PaymentRowMapper paymentRowMapper = new RowMappers.PaymentRowMapper();
@@ -376,6 +380,108 @@ namespace Brinevex.Storage.Local.Data
         }
 
         /// <summary>
+        /// Updates the header, items (with their taxes) and payments in one transaction. Items and
+        /// payments without an Id are inserted; stored ones missing from the document are deleted.
+        /// </summary>
+        public override void Update(Document document)
+        {
+            var itemIds = GetList<long>(SELECT_DOCUMENT_ITEM_IDS_BY_DOCUMENT_ID, SQLiteQueryParameter.Single("DocumentId", document.Id)).ToList();
+            var paymentIds = GetPayments(document.Id).Select(x => Convert.ToInt64(x.Id)).ToList();
+
+            using (Connector connector = new Connector(this.DataFile))
+            using (SQLiteConnection connection = connector.GetConnection())
+            {
+                connection.Open();
+                using (System.Data.SQLite.SQLiteTransaction transaction = connection.BeginTransaction())
+                {
+                    try
+                    {
+                        connector.Execute(UPDATE_DOCUMENT, new[]
+                        {
+                            new SQLiteQueryParameter("Id", document.Id),
+                            new SQLiteQueryParameter("Date", document.Date),
+                            new SQLiteQueryParameter("DueDate", document.DueDate),
+                            new SQLiteQueryParameter("StockDate", document.StockDate),
+                            new SQLiteQueryParameter("CustomerId", document.Customer?.Id),
+                            new SQLiteQueryParameter("ReferenceDocumentNumber", document.ReferenceDocumentNumber),
+                            new SQLiteQueryParameter("Discount", document.Discount.Value),
+                            new SQLiteQueryParameter("DiscountType", document.Discount.DiscountType),
+                            new SQLiteQueryParameter("DiscountApplyRule", document.Discount.DiscountApplyRule),
+                            new SQLiteQueryParameter("Total", document.Total),
+                            new SQLiteQueryParameter("Note", document.Note),
+                            new SQLiteQueryParameter("InternalNote", document.InternalNote),
+                            new SQLiteQueryParameter("PaidStatus", document.PaidStatus),
+                            new SQLiteQueryParameter("DateUpdated", DateTime.Now)
+                        }, connection);
+
+                        foreach (var id in itemIds.Where(id => !document.Items.Any(x => x.Id != null && Convert.ToInt64(x.Id) == id)))
+                        {
+                            connector.Execute(DELETE_DOCUMENT_ITEM_TAXES, SQLiteQueryParameter.Single("id", id), connection);
+                            connector.Execute(DELETE_DOCUMENT_ITEM, SQLiteQueryParameter.Single("Id", id), connection);
+                        }
+
+                        foreach (var item in document.Items)
+                        {
+                            if (item.Id == null)
+                            {
+                                InsertDocumentItem(document, connector, connection, item);
+                                continue;
+                            }
+
+                            connector.Execute(UPDATE_DOCUMENT_ITEM, new[] {
+                                new SQLiteQueryParameter("Id", item.Id),
+                                new SQLiteQueryParameter("Quantity", item.Quantity),
+                                new SQLiteQueryParameter("ExpectedQuantity", item.ExpectedQuantity),
+                                new SQLiteQueryParameter("PriceBeforeTax", item.PriceBeforeTax),
+                                new SQLiteQueryParameter("PriceBeforeTaxAfterDiscount", item.PriceBeforeTaxWithDiscount),
+                                new SQLiteQueryParameter("Discount", item.Discount.Value),
+                                new SQLiteQueryParameter("DiscountType", item.Discount.DiscountType),
+                                new SQLiteQueryParameter("DiscountApplyRule", item.Discount.DiscountApplyRule),
+                                new SQLiteQueryParameter("Price", item.Price),
+                                new SQLiteQueryParameter("PriceAfterDiscount", item.PriceWithDiscount),
+                                new SQLiteQueryParameter("Total", item.Total),
+                                new SQLiteQueryParameter("TotalAfterDocumentDiscount", TaxHandlerResolver.GetInstance().GetItemTotalAfterCartDiscount(document, document.Items, item)),
+                            }, connection);
+
+                            // Taxes are recomputed from the updated document.
+                            connector.Execute(DELETE_DOCUMENT_ITEM_TAXES, SQLiteQueryParameter.Single("id", item.Id), connection);
+                            InsertDocumentItemTaxes(document, item, connector, connection);
+                        }
+
+                        foreach (var id in paymentIds.Where(id => !document.Payments.Any(x => x.Id != null && Convert.ToInt64(x.Id) == id)))
+                        {
+                            connector.Execute(DELETE_PAYMENT, SQLiteQueryParameter.Single("Id", id), connection);
+                        }
+
+                        foreach (var payment in document.Payments)
+                        {
+                            if (payment.Id == null)
+                            {
+                                InsertPayment(document, connector, connection, payment);
+                                continue;
+                            }
+
+                            connector.Execute(UPDATE_PAYMENT, new[] {
+                                new SQLiteQueryParameter("Id", payment.Id),
+                                new SQLiteQueryParameter("PaymentTypeId", payment.PaymentType.Id),
+                                new SQLiteQueryParameter("Amount", payment.Amount),
+                                new SQLiteQueryParameter("Date", payment.Date),
+                            }, connection);
+                        }
+
+                        transaction.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex);
+                        transaction.Rollback();
+                        throw;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// customer must not be null, because customer.Id is read directly.
         /// </summary>
         public void SetCustomer(Document document, Customer customer)
@@ -484,6 +590,22 @@ namespace Brinevex.Storage.Local.Data
                 new SQLiteQueryParameter("DocumentTypeId", documentTypeId),
                 new SQLiteQueryParameter("Year", year.ToString())
             });
+        }
+
+        /// <summary>
+        /// The lowest document id above the given one, or null when there is none.
+        /// </summary>
+        public object GetNextDocumentId(object id)
+        {
+            return Get<object>(SELECT_NEXT_DOCUMENT_ID, SQLiteQueryParameter.Single("Id", id));
+        }
+
+        /// <summary>
+        /// The highest document id below the given one, or null when there is none.
+        /// </summary>
+        public object GetPreviousDocumentId(object id)
+        {
+            return Get<object>(SELECT_PREVIOUS_DOCUMENT_ID, SQLiteQueryParameter.Single("Id", id));
         }
 
         public int GetNumberOfInventoryCounts()

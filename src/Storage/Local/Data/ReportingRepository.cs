@@ -170,15 +170,15 @@ namespace Brinevex.Storage.Local.Data
         /// has that number, both subqueries are NULL and the filter matches no rows.
         /// </summary>
         private static readonly string _Z_REPORT_DOCUMENT_RANGE = @" AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE Number=:Number) AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE Number=:Number) ";
-        private static readonly string _LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id > (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport) ";
+        private static readonly string _LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport) ";
         /// <summary>
         /// Documents already inside a closed Z report that still have a payment not assigned to any
         /// Z report.
         /// </summary>
-        private static readonly string _OPEN_PAYMENT_AND_LESS_THEN_LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id <= (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport) AND P.ZReportId IS NULL ";
+        private static readonly string _OPEN_PAYMENT_AND_LESS_THEN_LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id <= (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport) AND P.ZReportId IS NULL ";
 
         private static readonly string _SELECT_SALES_COUNT = @"SELECT COUNT(*) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 ";
-        private static readonly string SELECT_OPEN_SALES_COUNT = _SELECT_SALES_COUNT + " AND D.Id > (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport)";
+        private static readonly string SELECT_OPEN_SALES_COUNT = _SELECT_SALES_COUNT + " AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport)";
         private static readonly string SELECT_SALES_COUNT_BY_Z_REPORT = _SELECT_SALES_COUNT + _Z_REPORT_DOCUMENT_RANGE;
 
         private static readonly string _SELECT_REFUND_COUNT = @"SELECT COUNT(*) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 1 ";
@@ -189,9 +189,9 @@ namespace Brinevex.Storage.Local.Data
         /// Returns the Number of the lowest-Id open sale. If there is no open sale, the outer query
         /// finds no row.
         /// </summary>
-        private static readonly string SELECT_FIRST_OPEN_SALE_IN_DAY = @"SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id > (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport))";
+        private static readonly string SELECT_FIRST_OPEN_SALE_IN_DAY = @"SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport))";
 
-        private static readonly string SELECT_LAST_OPEN_SALE_IN_DAY = @"SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id > (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport))";
+        private static readonly string SELECT_LAST_OPEN_SALE_IN_DAY = @"SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport))";
 
         /// <summary>
         /// Only the lower bound of the Z report is applied. Since MIN is taken, the upper bound
@@ -321,7 +321,7 @@ namespace Brinevex.Storage.Local.Data
                                                                                     INNER JOIN Document D ON D.Id = DI.DocumentId
                                                                                     INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId
                                                                                     LEFT JOIN ProductGroup G ON P.ProductGroupId = G.Id
-                                                                            WHERE   DT.DocumentCategoryId = 2 AND DT.StockDirection <> 0 AND D.Id > (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport)         
+                                                                            WHERE   DT.DocumentCategoryId = 2 AND DT.StockDirection <> 0 AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport)         
                                                                             GROUP BY P.Name, G.Name";
 
         /// <summary>

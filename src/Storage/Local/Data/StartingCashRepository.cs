@@ -73,6 +73,14 @@ namespace Brinevex.Storage.Local.Data
             return GetList(SELECT_OPEN_RECORDS, startingCashRecordRowMapper);
         }
 
+        /// <summary>
+        /// Every starting cash record, open or closed.
+        /// </summary>
+        public IEnumerable<StartingCashRecord> GetStartingCashRecords()
+        {
+            return GetList(_SELECT, startingCashRecordRowMapper);
+        }
+
         internal IEnumerable<StartingCashRecord> GetStartingCashRecordsForZReport(int zReportNumber)
         {
             return GetList(SELECT_RECORDS_BY_Z_REPORT_NUMBER, 

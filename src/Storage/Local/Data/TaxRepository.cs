@@ -1,4 +1,3 @@
-using Brinevex.Data;
 using Brinevex.Data.SQLite;
 using Brinevex.Pos.Core.Models;
 using System.Collections.Generic;

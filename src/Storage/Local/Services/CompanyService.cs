@@ -47,7 +47,7 @@ namespace Brinevex.Storage.Local.Services
                 countryExists = this.countryRepository.Exists(company.Country.Id);
             }
 
-            if (!countryExists)
+            if (!countryExists && company.Country != null)
             {
                 var countryId = this.countryRepository.GetIdByCode(company.Country.Code);
 

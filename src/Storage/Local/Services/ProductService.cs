@@ -6,7 +6,6 @@ using Brinevex.Pos.Core.Models;
 using Brinevex.Pos.Core.Models.Import;
 using Brinevex.Pos.Facade.Services;
 using Brinevex.Storage.Local.Data;
-using Brinevex.Storage.Local.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

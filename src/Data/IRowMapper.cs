@@ -1,0 +1,9 @@
+using System.Data;
+
+namespace Brinevex.Data
+{
+    public interface IRowMapper<T>
+    {
+        T Map(IDataRecord record);
+    }
+}
