@@ -297,7 +297,13 @@ CREATE TABLE Stock (
 
 -- ---------------------------------------------------------------- open orders, promotions, voids (cleared by the database reset)
 CREATE TABLE PosOrder  (Id INT IDENTITY(1,1) PRIMARY KEY);
-CREATE TABLE Promotion (Id INT IDENTITY(1,1) PRIMARY KEY);
+CREATE TABLE Promotion (
+    Id        INT IDENTITY(1,1) PRIMARY KEY,
+    Name      NVARCHAR(100) NOT NULL,
+    Discount  DECIMAL(18,4) NOT NULL,               -- percent off every sale
+    StartDate DATETIME NOT NULL,
+    EndDate   DATETIME NOT NULL
+);
 CREATE TABLE PosVoid   (Id INT IDENTITY(1,1) PRIMARY KEY);
 GO
 

@@ -102,9 +102,6 @@ namespace System.Data.SqlClient
                 }
                 transaction.Commit();
             }
-            SQLiteConnection.ClearAllPools();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             File.Move(temp, file);
             foreach (string extra in new[] { "-wal", "-shm" })
             {
@@ -969,7 +966,7 @@ namespace System.Data.SqlClient
                     }
                     // PRIMARY KEY (IdentityColumn) moves onto the column itself.
                     int p = kept.FindIndex(x => x.Is("PRIMARY"));
-                    if (p >= 0 && keyOfIdentity != null && p + 4 < kept.Count + 1 && kept[p + 2].IsP("(") && kept.Count == p + 5
+                    if (p >= 0 && keyOfIdentity != null && kept.Count == p + 5 && kept[p + 2].IsP("(")
                         && string.Equals(kept[p + 3].Name, keyOfIdentity, StringComparison.OrdinalIgnoreCase)) continue;
                     definitions.Add(Expr(kept, 0, kept.Count, ctx));
                     continue;
@@ -1075,7 +1072,6 @@ namespace System.Data.SqlClient
             var body = s.GetRange(i, end - i);
             var ctx = new Ctx(this);
             string sql = null;
-            string result = null;
             var assigned = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             int pos = 0;
             while (pos < body.Count)
@@ -1104,14 +1100,13 @@ namespace System.Data.SqlClient
                 throw new NotSupportedException("This stand-in cannot translate the function body statement: " + string.Join(" ", st));
             }
             if (sql == null) throw new NotSupportedException("Function " + name + " has no RETURN.");
-            result = sql;
             Run("CREATE TABLE IF NOT EXISTS __function (name TEXT PRIMARY KEY COLLATE NOCASE, parameters TEXT, body TEXT)", new Ctx(this), null, false);
             using (var command = db.CreateCommand())
             {
                 command.CommandText = "INSERT OR REPLACE INTO __function (name, parameters, body) VALUES (@n, @p, @b)";
                 command.Parameters.AddWithValue("@n", name);
                 command.Parameters.AddWithValue("@p", string.Join(",", names));
-                command.Parameters.AddWithValue("@b", result);
+                command.Parameters.AddWithValue("@b", sql);
                 command.ExecuteNonQuery();
             }
         }
@@ -1335,6 +1330,9 @@ namespace System.Data.SqlClient
                 }
                 case "CONVERT": case "TRY_CONVERT":
                     return Cast(arg(1), t, args[0][0], args[0][1], name == "TRY_CONVERT");
+                case "IFNULL": case "SUBSTR": case "INSTR": case "STRFTIME": case "GROUP_CONCAT": case "JULIANDAY": case "PRINTF": case "LENGTH": case "TYPEOF":
+                    // SQLite functions the server does not have.
+                    throw new SqlException(195, "'" + name + "' is not a recognized built-in function name.");
                 default:
                     return null;
             }
@@ -1397,7 +1395,7 @@ namespace System.Data.SqlClient
 
         /// <summary>The types of the computed columns of a SELECT whose type the T-SQL text shows
         /// (CAST/CONVERT, CASE ... THEN CAST, COUNT, IDENT_CURRENT, SCOPE_IDENTITY, GETDATE).</summary>
-        private static Type[] Hints(List<Tok> s)
+        private Type[] Hints(List<Tok> s)
         {
             int depth = 0, select = -1;
             for (int i = 0; i < s.Count; i++)
@@ -1453,6 +1451,12 @@ namespace System.Data.SqlClient
                         while (a > then && !s[a].Is("AS")) a--;
                         type = s[then + 1].Is("CAST") ? Engine.TypeOf(string.Join("", s.GetRange(a + 1, c - a - 1).Select(x => x.Text)), out scale) : Engine.TypeOf(s[then + 3].Text, out scale);
                     }
+                }
+                else if (head.Kind == K.Var && !name.StartsWith("@@", StringComparison.Ordinal) && (item[1] - item[0] == 1 || s[item[0] + 1].Is("AS") || item[1] - item[0] == 2))
+                {
+                    object value = Value(Engine.Bare(head.Text));
+                    type = value is Enum ? Enum.GetUnderlyingType(value.GetType()) : value is char ? typeof(string) : value.GetType();
+                    if (Engine.SqlTypeName(type) == "sql_variant") type = null;
                 }
                 else if (name == "COUNT") type = typeof(int);
                 else if (name == "IDENT_CURRENT" || name == "SCOPE_IDENTITY" || name == "@@IDENTITY") type = typeof(decimal);

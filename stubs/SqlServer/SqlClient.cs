@@ -14,10 +14,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SQLite;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 
 namespace System.Data.SqlClient
 {
@@ -159,7 +155,8 @@ namespace System.Data.SqlClient
         {
             if (disposing && Inner != null)
             {
-                try { Inner.Rollback(); } catch (SQLiteException) { }
+                // A transaction left open is rolled back, as when the server ends the session.
+                try { Inner.Rollback(); } catch (Exception) { }
                 Finish();
             }
             base.Dispose(disposing);
@@ -395,7 +392,6 @@ namespace System.Data.SqlClient
         protected override void SetParameter(string parameterName, DbParameter value) { items[IndexOf(parameterName)] = (SqlParameter)value; }
     }
 
-    [Serializable]
     public sealed class SqlException : DbException
     {
         internal SqlException(int number, string message, Exception inner = null)

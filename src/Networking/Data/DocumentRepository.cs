@@ -1,7 +1,6 @@
 using Brinevex.Common.Helpers;
 using Brinevex.Common.Logging;
 using Brinevex.Data;
-using Brinevex.Networking.Data.Repository;
 using Brinevex.Networking.Data.RowMappers;
 using Brinevex.Pos.Core;
 using Brinevex.Pos.Core.Models;
@@ -151,6 +150,14 @@ namespace Brinevex.Networking.Data
         /// assigned are never reassigned, so each payment belongs to at most one report.
         /// </summary>
         private static string CLOSE_OPEN_PAYMENTS = "UPDATE Payment SET ZReportId = @Id WHERE ZReportId IS NULL";
+
+        private static string CLOCK_OUT_ALL_DOCUMENTS = "UPDATE Document SET IsClockedOut=1 WHERE IsClockedOut=0";
+
+        /// <summary>
+        /// Gives each open payment the Z report whose document range holds its document; payments
+        /// outside every range stay open.
+        /// </summary>
+        private static string UPDATE_Z_REPORT_FOR_OPEN_PAYMENTS = "UPDATE Payment SET ZReportId = (SELECT MIN(Z.Id) FROM ZReport Z WHERE Payment.DocumentId BETWEEN Z.FromDocumentId AND Z.ToDocumentId) WHERE ZReportId IS NULL";
 
         #endregion SQL Queries
 
@@ -328,6 +335,117 @@ namespace Brinevex.Networking.Data
             }
         }
         /// <summary>
+        /// Updates the document, its items and its payments in one transaction. Stored items and
+        /// payments the document no longer holds are deleted, ones without a stored id are
+        /// inserted, and the taxes of kept items are written again.
+        /// </summary>
+        public override void Update(Document document)
+        {
+            var itemIds = GetItemIds(document.Id).ToList();
+            var paymentIds = GetPayments(document.Id).Select(x => Convert.ToInt32(x.Id)).ToList();
+
+            using (var connector = new Connector())
+            using (var conn = new SqlConnection(Connector.ConnectionString))
+            {
+                conn.Open();
+                using (var transaction = conn.BeginTransaction())
+                {
+                    logger.Debug("Updating document " + document.Number);
+                    try
+                    {
+                        connector.Execute(UPDATE_DOCUMENT, new[] {
+                                new QueryParameter("Id", document.Id),
+                                new QueryParameter("Date", document.Date),
+                                new QueryParameter("DueDate", document.DueDate),
+                                new QueryParameter("StockDate", document.StockDate),
+                                new QueryParameter("CustomerId", document.Customer?.Id),
+                                new QueryParameter("ReferenceDocumentNumber", document.ReferenceDocumentNumber),
+                                new QueryParameter("Discount", document.Discount.Value),
+                                new QueryParameter("DiscountType", (int)document.Discount.DiscountType),
+                                new QueryParameter("DiscountApplyRule", (int)document.Discount.DiscountApplyRule),
+                                new QueryParameter("Total", document.Total),
+                                new QueryParameter("Note", document.Note),
+                                new QueryParameter("InternalNote", document.InternalNote),
+                                new QueryParameter("PaidStatus", (int)document.PaidStatus),
+                                new QueryParameter("DateUpdated", DateTime.Now)
+                            }, transaction: transaction);
+
+                        var keptItemIds = document.Items.Where(x => x.Id != null).Select(x => Convert.ToInt32(x.Id)).ToList();
+                        foreach (var id in itemIds.Except(keptItemIds))
+                        {
+                            connector.Execute(DELETE_DOCUMENT_ITEM_TAXES, QueryParameter.Single("Id", id), transaction: transaction);
+                            connector.Execute(DELETE_DOCUMENT_ITEM, QueryParameter.Single("Id", id), transaction: transaction);
+                        }
+
+                        foreach (var item in document.Items)
+                        {
+                            if (item.Id == null || !itemIds.Contains(Convert.ToInt32(item.Id)))
+                            {
+                                InsertDocumentItem(document, connector, transaction, item);
+                                continue;
+                            }
+
+                            connector.Execute(UPDATE_DOCUMENT_ITEM, new[] {
+                                    new QueryParameter("Id", item.Id),
+                                    new QueryParameter("Quantity", item.Quantity),
+                                    new QueryParameter("ExpectedQuantity", item.ExpectedQuantity),
+                                    new QueryParameter("PriceBeforeTax", item.PriceBeforeTax),
+                                    new QueryParameter("Discount", item.Discount.Value),
+                                    new QueryParameter("DiscountType", item.Discount.DiscountType),
+                                    new QueryParameter("DiscountApplyRule", item.Discount.DiscountApplyRule),
+                                    new QueryParameter("Price", item.Price),
+                                    new QueryParameter("PriceBeforeTaxAfterDiscount", item.PriceBeforeTaxWithDiscount),
+                                    new QueryParameter("PriceAfterDiscount", item.PriceWithDiscount),
+                                    new QueryParameter("Total", item.Total),
+                                    new QueryParameter("TotalAfterDocumentDiscount", TaxHandlerResolver.GetInstance().GetItemTotalAfterCartDiscount(document, document.Items, item))
+                                }, transaction: transaction);
+
+                            connector.Execute(DELETE_DOCUMENT_ITEM_TAXES, QueryParameter.Single("Id", item.Id), transaction: transaction);
+                            InsertDocumentItemTaxes(document, item, connector, transaction);
+                        }
+
+                        var keptPaymentIds = document.Payments.Where(x => x.Id != null).Select(x => Convert.ToInt32(x.Id)).ToList();
+                        foreach (var id in paymentIds.Except(keptPaymentIds))
+                        {
+                            connector.Execute(DELETE_PAYMENT, QueryParameter.Single("Id", id), transaction: transaction);
+                        }
+
+                        foreach (var payment in document.Payments)
+                        {
+                            if (payment.Id == null || !paymentIds.Contains(Convert.ToInt32(payment.Id)))
+                            {
+                                InsertPayment(document, connector, transaction, payment);
+                                continue;
+                            }
+
+                            connector.Execute(UPDATE_PAYMENT, new[] {
+                                    new QueryParameter("Id", payment.Id),
+                                    new QueryParameter("PaymentTypeId", payment.PaymentType.Id),
+                                    new QueryParameter("Amount", payment.Amount),
+                                    new QueryParameter("Date", payment.Date)
+                                }, transaction: transaction);
+                        }
+
+                        transaction.Commit();
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex);
+                        try
+                        {
+                            transaction.Rollback();
+                        }
+                        catch (Exception ex2)
+                        {
+                            logger.Error("Error occured while trying to rollback transaction", ex2);
+                        }
+
+                        throw;
+                    }
+                }
+            }
+        }
+        /// <summary>
         /// Sets only the customer column. DateUpdated is not changed here, unlike in SetPaidStatus.
         /// </summary>
         public void SetCustomer(Document document, Customer customer)
@@ -450,6 +568,16 @@ namespace Brinevex.Networking.Data
         internal void CloseOpenPayments(ZReport report)
         {
             this.Execute(CLOSE_OPEN_PAYMENTS, QueryParameter.Single("Id", report.Id));
+        }
+
+        public void ClockOutAllDocuments()
+        {
+            this.Execute(CLOCK_OUT_ALL_DOCUMENTS);
+        }
+
+        public void UpdateZReportForAllPayments()
+        {
+            this.Execute(UPDATE_Z_REPORT_FOR_OPEN_PAYMENTS);
         }
     }
 }

@@ -1,7 +1,6 @@
 using Brinevex.Data;
 using Brinevex.Networking.Data.RowMappers;
 using Brinevex.Networking.Data.RowMappers.Reporting;
-using Brinevex.Pos.Common;
 using Brinevex.Pos.Core.Models;
 using Brinevex.Pos.Core.Models.Reporting;
 using System;

@@ -36,11 +36,11 @@ namespace Brinevex.Networking.Services
 
         private DocumentCategory _salesDocumentCategory, _inventoryCountDocumentCategory, _purchaseDocumentCategory;
 
-        private DocumentProcessor documentProcessor;
+        private DocumentChangeHandler documentProcessor;
 
         public DocumentService()
         {
-            documentProcessor = new DocumentProcessor(documentRepository);
+            documentProcessor = new DocumentChangeHandler(documentRepository);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace Brinevex.Networking.Services
                 }
 
                 // Insert document
-                documentProcessor.Insert(document);
+                documentProcessor.OnDocumentAdded(document);
 
                 // Increment counter.
                 counterRepository.Increment(GetCounterKey(document));
@@ -132,7 +132,7 @@ namespace Brinevex.Networking.Services
         /// <param name="document">Document to update</param>
         public void UpdateDocument(Document document)
         {
-            OperationQueue.Enqueue(() => documentProcessor.Update(document));
+            OperationQueue.Enqueue(() => documentProcessor.OnDocumentModified(document));
         }
 
         public void CreateManufactureDocument(Document parentDocument, DocumentItem item)
@@ -146,7 +146,7 @@ namespace Brinevex.Networking.Services
             {
                 var lastDocumentId = GetLastDocumentId(document.DocumentType.Id, document.Date.Year);
 
-                documentProcessor.Delete(document);
+                documentProcessor.OnDocumentRemoved(document);
 
                 if (document.Id.Equals(lastDocumentId))
                 {

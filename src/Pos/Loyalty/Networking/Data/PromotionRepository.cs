@@ -1,0 +1,9 @@
+using Brinevex.Data;
+using Brinevex.Pos.Loyalty.Models;
+
+namespace Brinevex.Pos.Loyalty.Networking.Data
+{
+    public class PromotionRepository : EntityRepository<Promotion>
+    {
+    }
+}
