@@ -348,7 +348,7 @@ VALUES (4, N'REF', N'Refund', 1, 0, NULL, 1, N'DocumentType.Refund', 2, 1);
 INSERT INTO Customer (Name, IsEnabled, IsCustomer, IsSupplier, DueDatePeriod, IsTaxExempt)
 VALUES (N'Customer', 1, 1, 0, 0, 0);
 
--- Id 1 in a new database; the password is set on first use
+-- Id 1 in a new database; without a password until one is saved
 INSERT INTO [User] (FirstName, LastName, AccessLevel, IsEnabled, Email, Password)
 VALUES (N'Admin', NULL, 9, 1, NULL, NULL);
 

@@ -200,7 +200,7 @@ namespace Brinevex.Tests.Networking
 
             Assert.Equal(1, result.NumberOfCreatedProducts);
             Assert.Equal(1, result.NumberOfUpdatedProducts);
-            Assert.Equal(1, service.GetTaxes().Count());
+            Assert.Single(service.GetTaxes());
             Assert.Equal(new[] { "Bread", "Juice" }, service.GetProducts(food).Select(x => x.Name).OrderBy(x => x));
         }
     }
