@@ -1,6 +1,5 @@
 using Brinevex.Pos.Core;
 using Brinevex.Pos.Core.Models;
-using Brinevex.Pos.Core.Models.Import;
 using Brinevex.Pos.Core.Models.Reporting;
 using System;
 using System.Collections.Generic;
