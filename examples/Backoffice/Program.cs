@@ -1,6 +1,5 @@
 using Brinevex.Data.SQLite;
 using Brinevex.Modularity.Infrastructure;
-using Brinevex.Networking.Services;
 using Brinevex.Pos.Core;
 using Brinevex.Pos.Core.Models;
 using Brinevex.Pos.Facade;
@@ -35,9 +34,9 @@ namespace Backoffice
 
             Credentials.UserName = Environment.GetEnvironmentVariable("BRINEVEX_SQL_USER");
             Credentials.Password = Environment.GetEnvironmentVariable("BRINEVEX_SQL_PASSWORD");
-            BrinevexContainer.Register<ICashRegisterService>(new CashRegisterService());
+            BrinevexContainer.Register<ICashRegisterService>(new Networking.CashRegisterService());
 
-            if (!new ConnectionService().Connect())
+            if (!new Networking.ConnectionService().Connect())
             {
                 Console.Error.WriteLine("Cannot connect to SQL Server: check Brinevex.Networking/Config.xml under " + ApplicationData.GetLocalApplicationDataDirectory());
                 return 1;

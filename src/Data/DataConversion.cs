@@ -64,15 +64,15 @@ namespace Brinevex.Data
         }
 
         /// <summary>
-        /// Passes a parameter to <paramref name="add"/>. Uses of the parameter in the SQL (:Name,
-        /// @Name or $Name, whole word) are matched without regard to case and written with the
+        /// Passes a parameter to <paramref name="add"/>. Uses of the parameter in the SQL (:Name
+        /// or @Name, whole word) are matched without regard to case and written with the
         /// name as given. An enumerable value (not a string or a byte array) is passed as Name0,
         /// Name1, ... and each use becomes that list (NULL when the list is empty). Returns the
         /// SQL to run.
         /// </summary>
         public static string Bind(string sql, string name, object value, Action<string, object> add)
         {
-            Regex uses = new Regex(@"([:@$])" + Regex.Escape(name) + @"\b", RegexOptions.IgnoreCase);
+            Regex uses = new Regex(@"([:@])" + Regex.Escape(name) + @"\b", RegexOptions.IgnoreCase);
 
             if (value is IEnumerable list && !(value is string) && !(value is byte[]))
             {
@@ -91,19 +91,14 @@ namespace Brinevex.Data
             return uses.Replace(sql, m => m.Groups[1].Value + name);
         }
 
-        public static object CreateInstance(Type type)
-        {
-            ConstructorInfo constructor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            return constructor != null ? constructor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(type);
-        }
-
         /// <summary>
         /// Builds a T from the current row: each column sets the writable property of the same
         /// name (case-insensitive), converted to the property type.
         /// </summary>
         public static T MapEntity<T>(IDataRecord record)
         {
-            object entity = CreateInstance(typeof(T));
+            ConstructorInfo constructor = typeof(T).GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            object entity = constructor != null ? constructor.Invoke(null) : RuntimeHelpers.GetUninitializedObject(typeof(T));
             PropertyInfo[] properties = typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.Public);
 
             for (int i = 0; i < record.FieldCount; i++)

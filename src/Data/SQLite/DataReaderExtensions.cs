@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Globalization;
 
 namespace Brinevex.Data.SQLite
 {
@@ -8,20 +7,17 @@ namespace Brinevex.Data.SQLite
     {
         public static string GetNullableString(this IDataReader reader, int index)
         {
-            object value = reader.GetValue(index);
-            return value == DBNull.Value ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+            return DataRecordExtensions.GetNullableString(reader, index);
         }
 
         public static int? GetNullableInt32(this IDataReader reader, int index)
         {
-            object value = reader.GetValue(index);
-            return value == DBNull.Value ? (int?)null : Convert.ToInt32(value, CultureInfo.InvariantCulture);
+            return DataRecordExtensions.GetNullableInt32(reader, index);
         }
 
         public static decimal GetDecimalOrZero(this IDataReader reader, int index)
         {
-            object value = reader.GetValue(index);
-            return value == DBNull.Value ? 0m : Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+            return DataRecordExtensions.GetDecimalOrZero(reader, index);
         }
 
         public static DateTime? GetNullableDateTime(this IDataReader reader, int index)

@@ -13,22 +13,15 @@ namespace Brinevex.Data.SQLite
     {
         private const string SchemaResource = "Brinevex.Storage.Local.Schema.sql";
 
-        private static string defaultDatabaseFile;
-
         /// <summary>
-        /// The database file used when none is given; Data/Brinevex.db under the local
-        /// application data folder unless set.
+        /// The database file used when none is given: Data/Brinevex.db under the local
+        /// application data folder.
         /// </summary>
         public static string DefaultDatabaseFile
         {
             get
             {
-                return defaultDatabaseFile ?? Path.Combine(ApplicationData.GetLocalApplicationDataDirectory(), "Data", "Brinevex.db");
-            }
-
-            set
-            {
-                defaultDatabaseFile = value;
+                return Path.Combine(ApplicationData.GetLocalApplicationDataDirectory(), "Data", "Brinevex.db");
             }
         }
 

@@ -16,14 +16,11 @@ namespace Brinevex.Pos.Core
         {
             FileName = fileName;
             Name = name;
-            PerUser = perUser;
         }
 
         public string FileName { get; }
 
         public string Name { get; }
-
-        public bool PerUser { get; }
     }
 
     /// <summary>

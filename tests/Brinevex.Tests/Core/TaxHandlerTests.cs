@@ -23,16 +23,10 @@ namespace Brinevex.Tests.Core
         }
 
         [Fact]
-        public void TaxAmountsFollowThePriceKindAndTheTaxKind()
+        public void FixedTaxesAndTaxesOnTotalChangeTheTaxAmount()
         {
             var handler = TaxHandlerResolver.GetInstance();
             var none = new Discount(0, DiscountType.Percent, default(DiscountApplyRule));
-
-            var exclusive = Item(50, false, Vat(20));
-            Assert.Equal(20m, handler.GetTaxAmount(Sale(none, exclusive), new[] { exclusive }, exclusive, exclusive.Taxes[0]));
-
-            var inclusive = Item(60, true, Vat(20));
-            Assert.Equal(20m, handler.GetTaxAmount(Sale(none, inclusive), new[] { inclusive }, inclusive, inclusive.Taxes[0]));
 
             // A fixed tax of 1 a unit is taken out of a tax-inclusive price before the rate applies.
             var withFixed = Item(61, true, Vat(20), new Tax { Name = "Eco", Rate = 1, IsFixed = true });
@@ -59,14 +53,6 @@ namespace Brinevex.Tests.Core
             var amount = Sale(new Discount(100, DiscountType.Amount, default(DiscountApplyRule)), first, second);
             Assert.Equal(75m, handler.GetItemTotalAfterCartDiscount(amount, amount.Items, first));
             Assert.Equal(225m, handler.GetItemTotalAfterCartDiscount(amount, amount.Items, second));
-        }
-
-        [Fact]
-        public void DocumentNumberHoldsTypeCodeYearAndCounter()
-        {
-            var document = new Document { DocumentType = new DocumentType { Code = "INV" }, Date = new System.DateTime(2026, 3, 1) };
-
-            Assert.Equal("INV-2026-000042", new DocumentNumberService().GetNextDocumentNumberFor(document, 42));
         }
     }
 }

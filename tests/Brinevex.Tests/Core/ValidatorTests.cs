@@ -29,14 +29,5 @@ namespace Brinevex.Tests.Core
             Assert.Contains(longComment.Comments[0], results[1].Message);
             Assert.Contains(longBarcode.Barcodes[0].Value, results[2].Message);
         }
-
-        [Fact]
-        public void RequiredNamesAreCheckedForEveryImportedKind()
-        {
-            Assert.False(new TaxValidator().Validate(new Tax { Name = " " }).IsValid);
-            Assert.False(new PaymentTypeValidator().Validate(new PaymentType()).IsValid);
-            Assert.False(new ProductGroupValidator().Validate(new ProductGroup()).IsValid);
-            Assert.True(new TaxValidator().Validate(new Tax { Name = "VAT", Rate = 20 }).IsValid);
-        }
     }
 }

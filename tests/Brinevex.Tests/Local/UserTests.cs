@@ -1,6 +1,7 @@
 using Brinevex.Pos.Core.Exceptions;
 using Brinevex.Pos.Core.Models;
 using Brinevex.Storage.Local.Services;
+using System;
 using System.Linq;
 using Xunit;
 
@@ -11,9 +12,8 @@ namespace Brinevex.Tests.Local
         [Fact]
         public void UsersAreSavedAuthenticatedAndDeleted()
         {
-            var file = TestEnvironment.NewDatabaseFile();
-
-            using (var service = new UserService(file))
+            using (var shop = new Shop())
+            using (var service = new UserService(shop.File))
             {
                 Assert.Equal("Admin", service.GetUserById(1L).FirstName);
 
@@ -37,12 +37,9 @@ namespace Brinevex.Tests.Local
 
                 var bob = new User { FirstName = "Bob", AccessLevel = 1, IsEnabled = true, Password = "5678" };
                 service.Save(bob);
-                var cola = new Product { Name = "Cola" };
-                using (var products = new ProductService(file))
-                {
-                    products.Save(cola);
-                }
-                LocalDatabase.InsertSale(file, bob.Id, cola.Id);
+                var sale = shop.Document(2, DateTime.Now, shop.Cash, shop.Item(shop.Bread, 1));
+                sale.User = bob;
+                shop.Documents.InsertDocument(sale);
 
                 Assert.Throws<DataViolationException>(() => service.Delete(bob));
                 service.Delete(ana);

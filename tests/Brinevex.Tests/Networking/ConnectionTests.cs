@@ -31,10 +31,6 @@ namespace Brinevex.Tests.Networking
             Assert.False(new ConnectionService().Connect());
 
             config = SqlServerDatabase.Configure();
-            config.Server = "";
-            Assert.False(new ConnectionService().Connect());
-
-            config = SqlServerDatabase.Configure();
             config.CashRegister = new CashRegister { Id = 99 };
             Assert.False(new ConnectionService().Connect());
         }

@@ -175,7 +175,7 @@ namespace Brinevex.Storage.Local.Data
         /// Documents already inside a closed Z report that still have a payment not assigned to any
         /// Z report.
         /// </summary>
-        private static readonly string _OPEN_PAYMENT_AND_LESS_THEN_LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id <= (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport) AND P.ZReportId IS NULL ";
+        private static readonly string _OPEN_PAYMENT_AND_LESS_THEN_LAST_Z_NUMBER_MAX_DOC_WHERE_CLAUSE_PART = @" AND D.Id <= (SELECT MAX(IFNULL(ToDocumentId,0)) FROM ZReport) AND P.ZReportId IS NULL ";
 
         private static readonly string _SELECT_SALES_COUNT = @"SELECT COUNT(*) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 ";
         private static readonly string SELECT_OPEN_SALES_COUNT = _SELECT_SALES_COUNT + " AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport)";

@@ -1,5 +1,6 @@
 using Brinevex.Data.SQLite;
 using Brinevex.Pos.Core.Models.Reporting;
+using System;
 using System.Data.SQLite;
 
 namespace Brinevex.Storage.Local.Data.RowMappers.Reporting
@@ -11,7 +12,7 @@ namespace Brinevex.Storage.Local.Data.RowMappers.Reporting
         /// </summary>
         public ChartItem Map(SQLiteDataReader record)
         {
-            return new ChartItem { Category = System.Convert.ToInt32(record.GetString(0)).ToString(), Value = record.GetDecimal(1) };
+            return new ChartItem { Category = Convert.ToInt32(record.GetString(0)).ToString(), Value = record.GetDecimal(1) };
         }
     }
 }
