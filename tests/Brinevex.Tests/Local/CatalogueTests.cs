@@ -1,6 +1,7 @@
 using Brinevex.Pos.Core.Exceptions;
 using Brinevex.Pos.Core.Models;
 using Brinevex.Storage.Local.Services;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -242,7 +243,7 @@ namespace Brinevex.Tests.Local
                 Assert.Equal(1, result.NumberOfUpdatedProducts);
                 Assert.Equal(2, service.GetTaxes().Count());
                 Assert.Equal(new[] { "Chips", "Tea" }, service.GetProducts(hot).Select(x => x.Name).OrderBy(x => x));
-                Assert.Equal(vat.Id, service.GetProduct(tea.Id).Taxes.Single().Id);
+                Assert.Equal(new object[] { vat.Id, 3 }, new object[] { service.GetProduct(tea.Id).Taxes.Single().Id, service.GetProduct(tea.Id).PLU });
                 Assert.Equal(3, service.GetProducts().Count());
             }
         }
@@ -250,16 +251,13 @@ namespace Brinevex.Tests.Local
         [Fact]
         public void ProductUsedByDocumentCannotBeDeleted()
         {
-            var file = TestEnvironment.NewDatabaseFile();
-
-            using (var service = new ProductService(file))
+            using (var shop = new Shop())
+            using (var service = new ProductService(shop.File))
             {
-                var cola = new Product { Name = "Cola" };
-                service.Save(cola);
-                LocalDatabase.InsertSale(file, 1L, cola.Id);
+                shop.Insert(2, DateTime.Now, shop.Cash, shop.Item(shop.Cola, 1));
 
-                Assert.Throws<DataViolationException>(() => service.Delete(cola));
-                Assert.NotNull(service.GetProduct(cola.Id));
+                Assert.Throws<DataViolationException>(() => service.Delete(shop.Cola));
+                Assert.NotNull(service.GetProduct(shop.Cola.Id));
             }
         }
     }

@@ -491,6 +491,7 @@ namespace Brinevex.Storage.Local.Data
 
                 if (item.Id == null)
                 {
+                    ((Product)item).PLU = Convert.ToInt32(connector.SelectValue<long>(GET_NEXT_PLU, null, null, connection));
                     InsertProductInternal((Product)item, connector, connection);
                 }
                 else
