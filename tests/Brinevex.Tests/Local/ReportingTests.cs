@@ -4,7 +4,6 @@ using Brinevex.Pos.Core.Models.Reporting;
 using Brinevex.Storage.Local.Services;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Linq;
 using Xunit;
 
@@ -100,61 +99,45 @@ namespace Brinevex.Tests.Local
         }
 
         [Fact]
-        public void ZReportsCloseTheirDocumentRange()
+        public void ClosingTheRegisterMakesTheZReportOfTheOpenPeriod()
         {
             using (var shop = new Shop())
+            using (var register = new CashRegisterService(shop.File))
             using (var reports = new ReportingService(shop.File))
             {
-                var documents = OpenDay(shop, new DateTime(2024, 5, 1, 9, 0, 0));
+                register.InsertStartingCash(new StartingCashRecord { User = shop.Admin, Amount = 50, StartingCashType = StartingCashType.CashIn, DateCreated = DateTime.Now });
+                var documents = OpenDay(shop, DateTime.Today.AddHours(9));
+                Assert.True(register.StartingCashExists());
 
-                // Nothing local closes the register: the Z report comes as data. The payment of the second sale
-                // stays open, so it is collected later as a credit payment.
-                using (var connection = new SQLiteConnection("Data Source=" + shop.File + "; Version=3;"))
-                {
-                    connection.Open();
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = "INSERT INTO ZReport (Number, FromDocumentId, ToDocumentId, DateCreated) VALUES (1, @From, @To, @Date); " +
-                            "UPDATE Payment SET ZReportId = last_insert_rowid() WHERE DocumentId <> @Open";
-                        command.Parameters.AddWithValue("@From", documents[0].Id);
-                        command.Parameters.AddWithValue("@To", documents[2].Id);
-                        command.Parameters.AddWithValue("@Open", documents[1].Id);
-                        command.Parameters.AddWithValue("@Date", new DateTime(2024, 5, 1, 22, 0, 0));
-                        command.ExecuteNonQuery();
-                    }
-                }
+                var z = register.CloseRegister();
 
-                var next = shop.Insert(2, new DateTime(2024, 5, 2, 9, 0, 0), shop.Card, shop.Item(shop.Cola, 2));
+                Assert.Equal(new object[] { 1, documents[0].Id, documents[2].Id }, new object[] { z.Number, z.FromDocumentId, z.ToDocumentId });
+                Assert.Equal(z.Id, reports.GetZReport(1).Id);
+                Assert.Equal(new[] { 1 }, reports.GetZReports(DateTime.Today, DateTime.Today.AddDays(1)).Select(x => x.Number));
+                Assert.False(register.StartingCashExists());
+                Assert.Empty(register.GetOpenStartingCashRecords());
+                Assert.Equal(1, register.GetLastZReportNumber());
 
-                Assert.Equal(2, reports.GetNextZReportNumber());
-                var z = reports.GetZReport(1);
-                Assert.Equal(documents[0].Id, z.FromDocumentId);
-                Assert.Equal(documents[2].Id, z.ToDocumentId);
-                Assert.Equal(new[] { 1 }, reports.GetZReports(new DateTime(2024, 5, 1), new DateTime(2024, 5, 2)).Select(x => x.Number));
-                Assert.Empty(reports.GetZReports(new DateTime(2024, 4, 1), new DateTime(2024, 4, 30)));
+                // A sale of the closed period paid after the close is collected as a credit payment.
+                documents[1].Payments.Add(new Payment(shop.Card, 1m) { Date = DateTime.Now, DateCreated = DateTime.Now });
+                shop.Documents.UpdateDocument(documents[1]);
+                var next = shop.Insert(2, DateTime.Today.AddHours(20), shop.Card, shop.Item(shop.Cola, 2));
 
                 var open = reports.GetBusinessDayReport(FiscalReports.ZReport);
-                Assert.Equal(2, open.ReportNumber);
-                Assert.Equal(next.Number, open.FromDocumentNumber);
-                Assert.Equal(next.Number, open.ToDocumentNumber);
-                Assert.Equal(1, open.SalesCount);
-                Assert.Equal(0, open.RefundsCount);
+                Assert.Equal(new object[] { 2, next.Number, next.Number, 1, 0 }, new object[] { open.ReportNumber, open.FromDocumentNumber, open.ToDocumentNumber, open.SalesCount, open.RefundsCount });
                 Assert.Equal("Admin/Card:5", Text(open.Sales));
-                Assert.Equal("Admin/Cash:1.8", Text(reports.GetOpenCreditPaymentsCollections()));
+                Assert.Equal("Admin/Card:1", Text(reports.GetOpenCreditPaymentsCollections()));
                 Assert.Equal("VAT:1/5", Text(open.TaxReports));
-                Assert.Equal(0m, open.DiscountsGranted);
+                Assert.Empty(open.StartingCashRecords);
                 Assert.Equal(new[] { "Cola:2" }, reports.GetSoldItemsReport().Select(x => x.Product + ":" + x.Quantity.ToString("0.##")));
 
                 var closed = reports.GetBusinessDayReport(1);
-                Assert.Equal(new DateTime(2024, 5, 1), closed.ReportDate);
-                Assert.Equal(1, closed.ReportNumber);
-                Assert.Equal(documents[0].Number, closed.FromDocumentNumber);
-                Assert.Equal(documents[1].Number, closed.ToDocumentNumber);
-                Assert.Equal(2, closed.SalesCount);
-                Assert.Equal(1, closed.RefundsCount);
+                Assert.Equal(new object[] { DateTime.Today, 1, documents[0].Number, documents[1].Number, 2, 1 },
+                    new object[] { closed.ReportDate, closed.ReportNumber, closed.FromDocumentNumber, closed.ToDocumentNumber, closed.SalesCount, closed.RefundsCount });
                 Assert.Equal(0.2m, Math.Round(closed.DiscountsGranted, 2));
-                // Payments stamped with the report by type; the open one falls into the unpaid row (no type).
-                Assert.Equal("Admin/Card:-2.5,Admin/Cash:10,Admin/-:1.8", Text(closed.Sales));
+                // Payments stamped with the report by type; the one paid after the close falls into the row with no type.
+                Assert.Equal("Admin/Card:-2.5,Admin/Cash:11.8,Admin/-:1", Text(closed.Sales));
+                Assert.Equal(new int?[] { 1 }, closed.StartingCashRecords.Select(x => x.ZReportNumber));
                 Assert.Equal("-:0/1.8,VAT:1.5/7.5", Text(reports.GetTaxReportsByZReport(1)));
                 Assert.Empty(reports.GetTaxReportsByZReport(2));
             }

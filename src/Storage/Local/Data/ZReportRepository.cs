@@ -7,11 +7,17 @@ using System.Collections.Generic;
 namespace Brinevex.Storage.Local.Data
 {
     /// <summary>
-    /// Reads Z reports. There is one Z report sequence for the whole database file.
+    /// Reads and writes Z reports. There is one Z report sequence for the whole database file.
     /// </summary>
     public class ZReportRepository : DataRepository<ZReport>
     {
         private static readonly string SELECT_LAST_Z_REPORT_NUMBER = "SELECT COALESCE(MAX(Number), 0) FROM ZReport";
+
+        private static readonly string INSERT = "INSERT INTO ZReport (Number, FromDocumentId, ToDocumentId, DateCreated) VALUES (:Number, :FromDocumentId, :ToDocumentId, :DateCreated)";
+
+        private static readonly string
+            SELECT_FIRST_OPEN_DOCUMENT_ID = "SELECT COALESCE(MIN(Id), 0) FROM Document WHERE Id > (SELECT COALESCE(MAX(ToDocumentId), 0) FROM ZReport)",
+            SELECT_LAST_OPEN_DOCUMENT_ID = "SELECT COALESCE(MAX(Id), 0) FROM Document WHERE Id > (SELECT COALESCE(MAX(ToDocumentId), 0) FROM ZReport)";
 
         /// <summary>
         /// Both ends of the date range are inclusive.
@@ -27,6 +33,39 @@ namespace Brinevex.Storage.Local.Data
         public int GetLastZReportNumber()
         {
             return Convert.ToInt32(Get<long>(SELECT_LAST_Z_REPORT_NUMBER));
+        }
+
+        /// <summary>
+        /// Returns the first document id that is waiting for a Z report, or 0 when there is none.
+        /// </summary>
+        public object GetFirstOpenDocumentId()
+        {
+            return Get<long>(SELECT_FIRST_OPEN_DOCUMENT_ID);
+        }
+
+        /// <summary>
+        /// Returns the last document id that is waiting for a Z report, or 0 when there is none.
+        /// </summary>
+        public object GetLastOpenDocumentId()
+        {
+            return Get<long>(SELECT_LAST_OPEN_DOCUMENT_ID);
+        }
+
+        public override bool Insert(ZReport entity)
+        {
+            long id;
+            int inserted = Execute(INSERT,
+                new[]
+                {
+                    new SQLiteQueryParameter("Number", entity.Number),
+                    new SQLiteQueryParameter("FromDocumentId", entity.FromDocumentId),
+                    new SQLiteQueryParameter("ToDocumentId", entity.ToDocumentId),
+                    new SQLiteQueryParameter("DateCreated", entity.DateCreated == DateTime.MinValue ? DateTime.Now : entity.DateCreated)
+                },
+                out id);
+            entity.Id = id;
+
+            return inserted > 0;
         }
 
         public IEnumerable<ZReport> GetZReports(DateTime from, DateTime to)
