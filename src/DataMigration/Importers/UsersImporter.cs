@@ -72,9 +72,9 @@ namespace DataMigration.Importers
                     // Update user
                     if (!String.IsNullOrEmpty(user.Email) && existing.Email != user.Email)
                     {
-                        // Saves the source user with its source id still set; the map below still
-                        // links that id to the existing target id.
-                        context.Target.UserService.Save(user);
+                        // The matched target user takes the source email.
+                        existing.Email = user.Email;
+                        context.Target.UserService.Save(existing);
                     }
 
                     context.Users.Add(user.Id, existing.Id);

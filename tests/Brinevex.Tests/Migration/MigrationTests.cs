@@ -58,6 +58,9 @@ namespace Brinevex.Tests.Migration
             var targetVat = new Tax { Name = "vat", Rate = 20, Code = "A", IsEnabled = true };
             target.ProductService.SaveTax(targetVat);
             var admin = target.UserService.GetUserById(1);
+            target.UserService.Save(new User { FirstName = "Zed", LastName = "Target", AccessLevel = 1, IsEnabled = true, Password = "zed" });
+            var targetAna = new User { FirstName = "Ana", LastName = "Novak", AccessLevel = 1, IsEnabled = true, Email = "ana@old.example.com", Password = "ana" };
+            target.UserService.Save(targetAna);
             var first = InsertSale(target.DocumentService, "S-1", admin, targetCash);
             var second = InsertSale(target.DocumentService, "S-2", admin, targetCash);
             var bag = new Product { Name = "Bag", Code = "9" };
@@ -73,8 +76,9 @@ namespace Brinevex.Tests.Migration
                 output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
 
             var users = target.UserService.GetUsers().OrderBy(x => x.Id).ToList();
-            Assert.Equal(new[] { "Admin", "Ana Novak" }, users.Select(x => x.FullName));
-            Assert.Equal(12, users[0].AccessLevel);
+            // The matched user is updated under its target id; the user between them stays.
+            Assert.Equal(new[] { "Admin", "Zed Target", "Ana Novak" }, users.Select(x => x.FullName));
+            Assert.Equal(new object[] { 12, targetAna.Id, "ana@example.com" }, new object[] { users[0].AccessLevel, users[2].Id, users[2].Email });
             Assert.Equal(new[] { "Card", "Cash" }, target.DocumentService.GetPaymentTypes().Select(x => x.Name).OrderBy(x => x));
             Assert.Equal(new[] { "Reduced", "vat" }, target.ProductService.GetTaxes().Select(x => x.Name).OrderBy(x => x));
 
@@ -91,7 +95,7 @@ namespace Brinevex.Tests.Migration
             Assert.Equal(new object[] { "Happy hour", 10m }, new object[] { promotion.Name, promotion.Discount });
 
             var startingCash = target.CashRegisterService.GetOpenStartingCashRecords().Single();
-            Assert.Equal(new object[] { users[1].Id, 50m, 1 }, new object[] { startingCash.User.Id, startingCash.Amount, startingCash.CashRegister.Id });
+            Assert.Equal(new object[] { targetAna.Id, 50m, 1 }, new object[] { startingCash.User.Id, startingCash.Amount, startingCash.CashRegister.Id });
 
             // The Z report spans the target's sales of the same numbers; their payments are closed into it and the sales clocked out.
             var reporting = new ReportingService();
