@@ -44,6 +44,8 @@ namespace Brinevex.Networking.Data
 
         static readonly string CLOSE_OPEN_RECORDS = "UPDATE StartingCash SET ZReportNumber = @Number WHERE CashRegisterId = @CashRegisterId AND ZReportNumber IS NULL";
 
+        static readonly string SET_Z_REPORT_NUMBER = "UPDATE StartingCash SET ZReportNumber = @Number WHERE Id = @Id";
+
         static readonly string SELECT_RECORDS_BY_Z_REPORT_NUMBER = string.Concat(_SELECT, " WHERE SC.CashRegisterId = @CashRegisterId AND SC.ZReportNumber = @Number");
 
         static readonly StartingCashRecordRowMapper startingCashRecordRowMapper = new StartingCashRecordRowMapper();
@@ -89,6 +91,16 @@ namespace Brinevex.Networking.Data
             this.Execute(CLOSE_OPEN_RECORDS,
                 new QueryParameter("CashRegisterId", report.CashRegister.Id),
                 new QueryParameter("Number", report.Number));
+        }
+
+        /// <summary>
+        /// Writes the record's Z report number; a record with a number is closed.
+        /// </summary>
+        public void SetZReportNumber(StartingCashRecord record)
+        {
+            this.Execute(SET_Z_REPORT_NUMBER,
+                new QueryParameter("Id", record.Id),
+                new QueryParameter("Number", record.ZReportNumber));
         }
 
         /// <summary>

@@ -11,9 +11,16 @@ namespace Brinevex.Networking.Services
     {
         private DocumentRepository documentRepository = new DocumentRepository();
 
+        private StartingCashRepository startingCashRepository = new StartingCashRepository();
+
+        /// <summary>
+        /// Inserts the record with its Z report number, so a record the source had closed stays
+        /// closed.
+        /// </summary>
         public void InsertStartingCash(StartingCashRecord record)
         {
             CashRegisterService.InsertStartingCash(record);
+            startingCashRepository.SetZReportNumber(record);
         }
 
         /// <summary>

@@ -42,8 +42,15 @@ namespace Brinevex.Tests.Migration
             source.ProductService.Save(apple);
             SQLiteRepositoryInitializer.Init<Brinevex.Pos.Loyalty.Local.Data.PromotionRepository>(file).Insert(
                 new Promotion { Name = "Happy hour", Discount = 10, StartDate = DateTime.Today, EndDate = DateTime.Today.AddDays(7) });
-            SQLiteRepositoryInitializer.Init<StartingCashRepository>(file).Insert(
-                new StartingCashRecord { User = ana, Amount = 50, StartingCashType = StartingCashType.CashIn, DateCreated = DateTime.Now });
+            // Four cash entries: the first three closed by Z reports 1, 1 and 2, the last one open.
+            var cashRecords = SQLiteRepositoryInitializer.Init<StartingCashRepository>(file);
+            void CashIn(decimal amount) => cashRecords.Insert(new StartingCashRecord { User = ana, Amount = amount, StartingCashType = StartingCashType.CashIn, DateCreated = DateTime.Now });
+            CashIn(20);
+            CashIn(10);
+            cashRecords.CloseOpenStartingCashRecords(1);
+            CashIn(5);
+            cashRecords.CloseOpenStartingCashRecords(2);
+            CashIn(50);
             InsertSale(source.DocumentService, "S-1", ana, cash);
             InsertSale(source.DocumentService, "S-2", ana, cash);
             // Both ends of the range miss a document: the next and the previous one stand in for them.
@@ -105,6 +112,10 @@ namespace Brinevex.Tests.Migration
             Assert.Empty(target.DocumentService.GetShiftReports());
 
             Assert.Equal(0, target.StockService.GetStockQuantity(bag.Id, 1));
+
+            // The next Z report closes only the entry that was open in the source.
+            var next = target.CashRegisterService.CloseRegister();
+            Assert.Equal(new[] { 50m }, reporting.GetBusinessDayReport(next.Number).StartingCashRecords.Select(x => x.Amount));
         }
 
         [Fact]
