@@ -27,5 +27,7 @@ namespace DataMigration
         public Dictionary<object, object> PaymentTypes { get; } = new Dictionary<object, object>();
 
         public Dictionary<object, object> Users { get; } = new Dictionary<object, object>();
+
+        public Dictionary<object, object> Customers { get; } = new Dictionary<object, object>();
     }
 }

@@ -7,8 +7,10 @@ namespace DataMigration
     {
         AfterCleanup,
         Products,
+        Customers,
         Promotions,
         CashInOut,
+        Documents,
         ZReports,
         Stock
     }

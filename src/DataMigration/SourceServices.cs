@@ -11,6 +11,7 @@ namespace DataMigration
         public SourceServices(string databaseFile)
         {
             ProductService = new ProductService(databaseFile);
+            CustomerService = new CustomerService(databaseFile);
             DocumentService = new DocumentService(databaseFile);
             UserService = new UserService(databaseFile);
             ReportingService = new ReportingService(databaseFile);
@@ -19,6 +20,8 @@ namespace DataMigration
         }
 
         public IProductService ProductService { get; }
+
+        public ICustomerService CustomerService { get; }
 
         public IDocumentService DocumentService { get; }
 

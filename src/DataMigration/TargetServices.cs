@@ -14,6 +14,8 @@ namespace DataMigration
     {
         public IProductService ProductService { get; } = new ProductService();
 
+        public ICustomerService CustomerService { get; } = new CustomerService();
+
         public IDocumentService DocumentService { get; } = new DocumentService();
 
         public IUserService UserService { get; } = new UserService();
