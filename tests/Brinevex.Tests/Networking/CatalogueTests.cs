@@ -113,6 +113,12 @@ namespace Brinevex.Tests.Networking
             Assert.Equal(0, service.GetMaxProductRank());
             Assert.Equal(0, service.GetMaxProductGroupRank());
 
+            foreach (var code in new[] { "7", "20", "3830000000001" })
+            {
+                service.Save(new Product { Name = "Code " + code, Code = code });
+            }
+            Assert.Equal("21", service.GetNextCode());
+
             service.SetProductGroup(apple, new ProductGroup { Id = food.Id });
             Assert.Equal(food.Id, service.GetProduct(apple.Id).Group.Id);
             service.Delete(apple);
