@@ -50,9 +50,9 @@ namespace DataMigration.Importers
                 if (existing == null)
                 {
                     // Add new
+                    // Item id 0, a discount on all products, stays as it is.
                     foreach (var discount in customer.Discounts.Where(x => Convert.ToInt64(x.ItemId) != 0))
                     {
-                        // Item id 0, a discount on all products, stays as it is.
                         discount.Item.Id = discount.DiscountType == DiscountTarget.Product
                             ? context.Products[discount.Item.Id]
                             : context.ProductGroups[discount.Item.Id];
