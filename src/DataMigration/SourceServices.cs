@@ -10,6 +10,7 @@ namespace DataMigration
     {
         public SourceServices(string databaseFile)
         {
+            DatabaseFile = databaseFile;
             ProductService = new ProductService(databaseFile);
             CustomerService = new CustomerService(databaseFile);
             DocumentService = new DocumentService(databaseFile);
@@ -18,6 +19,8 @@ namespace DataMigration
             DocumentHelperService = new DocumentHelperService(databaseFile);
             LoyaltyService = new Brinevex.Pos.Loyalty.Local.LoyaltyService(databaseFile);
         }
+
+        public string DatabaseFile { get; }
 
         public IProductService ProductService { get; }
 

@@ -1,5 +1,7 @@
+using Brinevex.Data.SQLite;
 using Brinevex.Pos.Core;
 using Brinevex.Pos.Core.Models;
+using Brinevex.Storage.Local.Data;
 using System;
 using System.Linq;
 
@@ -59,6 +61,23 @@ namespace DataMigration.Importers
             foreach (var document in documents)
             {
                 context.Target.DocumentService.InsertDocument(document);
+            }
+
+            // The target counts one per copied document; each of its counters goes on from the
+            // source's counter of the same type and year, which voided documents leave higher.
+            var sourceCounters = SQLiteRepositoryInitializer.Init<CounterRepository>(context.Source.DatabaseFile);
+            var targetCounters = new Brinevex.Networking.Data.MigrationCounterRepository();
+
+            foreach (var key in documents.Select(x => new { x.DocumentType.Code, x.Date.Year }).Distinct())
+            {
+                var value = (int)sourceCounters.GetValue($"Document.{key.Code}.{key.Year}");
+                var counter = targetCounters.GetById($"{key.Code}_{key.Year}");
+
+                if (counter.Value < value)
+                {
+                    counter.Value = value;
+                    targetCounters.Update(counter);
+                }
             }
         }
     }

@@ -1,6 +1,9 @@
 using Brinevex.Data.SQLite;
+using Brinevex.Modularity.Infrastructure;
 using Brinevex.Networking.Services;
+using Brinevex.Pos.Core;
 using Brinevex.Pos.Core.Models;
+using Brinevex.Pos.Facade;
 using Brinevex.Pos.Facade.Services;
 using Brinevex.Pos.Loyalty.Models;
 using Brinevex.Storage.Local.Data;
@@ -71,6 +74,10 @@ namespace Brinevex.Tests.Migration
             InsertDocument(source.DocumentService, "INV", "I-1", ana, null, null, Item(cola, 7, 8));
             InsertDocument(source.DocumentService, "SAL", "S-3", ana, null, cash, Item(cola, 1));
             InsertDocument(source.DocumentService, "SAL", "S-4", ana, null, cash, Item(apple, 1));
+            // A purchase voided after the next one leaves the source's counter above its documents.
+            var voided = InsertDocument(source.DocumentService, "PUR", "P-2", ana, null, null);
+            InsertDocument(source.DocumentService, "PUR", "P-3", ana, null, null);
+            source.DocumentService.DeleteDocument(voided);
             var zReports = SQLiteRepositoryInitializer.Init<ZReportRepository>(file);
             var zDate = new DateTime(2025, 3, 1, 20, 0, 0);
             zReports.Insert(new ZReport { Number = 1, FromDocumentId = 0L, ToDocumentId = 3L, DateCreated = zDate });
@@ -78,6 +85,7 @@ namespace Brinevex.Tests.Migration
 
             // The target already holds a payment type, a tax, users and a customer of the source, a sale and some stock.
             SqlServerDatabase.Connect();
+            BrinevexContainer.Register<IDocumentNumberService>(new DocumentNumberService());
             var target = new TargetServices();
             var targetCash = new PaymentType { Name = "Cash", IsEnabled = true };
             target.DocumentService.SavePaymentType(targetCash);
@@ -128,10 +136,14 @@ namespace Brinevex.Tests.Migration
 
             // The documents arrive in order with their numbers, on the target's user, customer, products, taxes and payment types.
             var documents = target.DocumentService.GetDocuments(new DocumentSearchParameters()).OrderBy(x => x.Id).ToList();
-            Assert.Equal(new[] { "T-1", "P-1", "S-1", "S-2", "I-1", "S-3", "S-4" }, documents.Select(x => x.Number));
+            Assert.Equal(new[] { "T-1", "P-1", "S-1", "S-2", "I-1", "S-3", "S-4", "P-3" }, documents.Select(x => x.Number));
             var sale = target.DocumentService.GetDocument(documents[2].Id);
             Assert.Equal(new object[] { targetAna.Id, targetBistro.Id, targetCola.Id, targetVat.Id, targetCash.Id, 1 },
                 new object[] { sale.User.Id, sale.Customer.Id, sale.Items.Single().Product.Id, sale.Items.Single().Taxes.Single().Id, sale.Payments.Single().PaymentType.Id, sale.CashRegister.Id });
+
+            // The target goes on numbering purchases from the source's counter.
+            var purchase = new Document { DocumentType = documents.Last().DocumentType, Date = DateTime.Now };
+            Assert.Equal(source.DocumentService.GetNextDocumentNumber(purchase), target.DocumentService.GetNextDocumentNumber(purchase));
 
             // Each Z report covers the documents it covered in the source, with their payments and cash entries; the sales are clocked out.
             var reporting = new ReportingService();
