@@ -11,6 +11,7 @@ namespace Brinevex.Networking.Data
         private static readonly string SELECT_COUNTER = "SELECT Value FROM Counter WHERE Name=@Name";
         private static readonly string INSERT_COUNTER = "INSERT INTO Counter (Name, Value) VALUES (@Name, @Value)";
         private static readonly string UPDATE_COUNTER = "UPDATE Counter SET [Value]=@Value WHERE [Name]=@Name";
+        private static readonly string INCREMENT_COUNTER = "UPDATE Counter SET [Value]=[Value]+1 OUTPUT INSERTED.[Value] WHERE [Name]=@Name";
 
         public int GetValue(string name)
         {
@@ -37,17 +38,20 @@ namespace Brinevex.Networking.Data
         }
 
         /// <summary>
-        /// Read, add one, write back: with a stored 41 this writes and returns 42. The read and
-        /// write are separate statements with no lock shown.
+        /// Adds one in a single statement, so increments from several registers at once each get
+        /// their own value: with a stored 41 this writes and returns 42. A missing counter starts at 1.
         /// </summary>
         internal int Increment(string name)
         {
-            var value = GetValue(name);
-            value++;
+            var value = Get<int?>(INCREMENT_COUNTER, QueryParameter.Single("Name", name));
 
-            SetCounter(name, value);
+            if (value == null)
+            {
+                value = 1;
+                SetCounter(name, value);
+            }
 
-            return value;
+            return value.Value;
         }
     }
 }

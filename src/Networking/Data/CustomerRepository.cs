@@ -136,17 +136,16 @@ namespace Brinevex.Networking.Data
         /// discounts take the product name. A type 1 row with Uid 0 can also match the group branch
         /// if a product group with Id 0 exists.
         /// </summary>
-        private readonly static string SELECT_CUSTOMER_DISCOUNTS = @"   SELECT D.Type, D.Uid, D.Value, 'Products' FROM CustomerDiscount D WHERE D.CustomerId=@id AND D.Uid = 0 AND D.Type = 1
+        private readonly static string SELECT_CUSTOMER_DISCOUNTS = @"   SELECT D.Type, D.Uid, D.Value, 'Products' AS Name FROM CustomerDiscount D WHERE D.CustomerId=@id AND D.Uid = 0 AND D.Type = 1
                                                                         UNION ALL
                                                                         SELECT D.Type, D.Uid, D.Value, G.Name FROM CustomerDiscount D INNER JOIN ProductGroup G ON G.Id = D.Uid AND D.Type = 1 WHERE D.CustomerId=@id
                                                                         UNION ALL
                                                                         SELECT D.Type, D.Uid, D.Value, P.Name FROM CustomerDiscount D INNER JOIN Product P ON P.Id = D.Uid AND D.Type = 0 WHERE D.CustomerId=@id";
 
         /// <summary>
-        /// The extra filter is appended after the last union branch, so it only narrows the product
-        /// branch; the two group branches are not limited by ProductId.
+        /// Only the discount on the product itself; a group that has the same id as the product is left out.
         /// </summary>
-        private readonly static string SELECT_CUSTOMER_DISCOUNTS_BY_PRODUCT_ID = SELECT_CUSTOMER_DISCOUNTS + @" AND Uid=@ProductId";
+        private readonly static string SELECT_CUSTOMER_DISCOUNTS_BY_PRODUCT_ID = "SELECT * FROM (" + SELECT_CUSTOMER_DISCOUNTS + @") AS T WHERE T.Type = 0 AND T.Uid=@ProductId";
 
         private readonly static string DELETE_CUSTOMER_DISCOUNTS = @"DELETE FROM CustomerDiscount WHERE CustomerId=@Id";
 

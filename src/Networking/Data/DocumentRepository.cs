@@ -126,7 +126,7 @@ namespace Brinevex.Networking.Data
         /// </summary>
         private static string GET_LAST_DOCUMENT_ID_BY_DOCUMENT_TYPE_AND_YEAR = "SELECT MAX(Id) FROM Document WHERE DocumentTypeId=@DocumentTypeId AND DATEPART(YEAR, Date) = @Year";
 
-        private static string GET_NUMBER_OF_INVENTORY_COUNTS = "SELECT COUNT(*) FROM Document WHERE DocumentTypeId=" + DOCUMENT_CATEGORY_INVENTORY_ID;
+        private static string GET_NUMBER_OF_INVENTORY_COUNTS = "SELECT COUNT(*) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId=" + DOCUMENT_CATEGORY_INVENTORY_ID;
 
         /// <summary>
         /// Totals the stored per-item tax amounts per tax for one document. Items without taxes

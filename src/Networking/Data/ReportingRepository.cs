@@ -69,8 +69,8 @@ namespace Brinevex.Networking.Data
 
             SELECT_FIRST_OPEN_SALE_IN_DAY = "SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport WHERE CashRegisterId=@CashRegisterId))",
             SELECT_LAST_OPEN_SALE_IN_DAY = "SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport WHERE CashRegisterId=@CashRegisterId))",
-            SELECT_FIRST_SALE_IN_Z_REPORT = "SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND Number=@Number))",
-            SELECT_LAST_SALE_IN_Z_REPORT = "SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND  Number=@Number))",
+            SELECT_FIRST_SALE_IN_Z_REPORT = "SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND Number=@Number) AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND Number=@Number))",
+            SELECT_LAST_SALE_IN_Z_REPORT = "SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.CashRegisterId=@CashRegisterId AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND Number=@Number) AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE CashRegisterId=@CashRegisterId AND  Number=@Number))",
 
             SELECT_SHIFT_REPORTS_COLUMNS = @"SELECT  U.Id, 
                                                                                 U.FirstName, 
@@ -105,7 +105,7 @@ namespace Brinevex.Networking.Data
                                                                                     INNER JOIN DocumentType DT ON D.DocumentTypeId = DT.Id
                                                                                     INNER JOIN Payment P ON P.DocumentId = D.Id
                                                                                     INNER JOIN PaymentType PT ON PT.Id = P.PaymentTypeId
-                                                                                    INNER JOIN ZReport Z ON D.Id BETWEEN Z.FromDocumentId AND Z.ToDocumentId
+                                                                                    INNER JOIN ZReport Z ON D.CashRegisterId = Z.CashRegisterId AND D.Id BETWEEN Z.FromDocumentId AND Z.ToDocumentId
                                                                                 WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection <> 0 AND Z.Id = @Id
                                                                             ) AS T
                                                                             GROUP BY UserId, FirstName, LastName, PaymentTypeId, PaymentTypeName, IsPaid

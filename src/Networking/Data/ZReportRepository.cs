@@ -10,7 +10,7 @@ namespace Brinevex.Networking.Data
     public class ZReportRepository : EntityRepository<ZReport>
     {
         static readonly string
-            SELECT_LAST_Z_REPORT_DOCUMENT_ID = "SELECT IFNULL(MAX(ToDocumentId), 0) FROM ZReport WHERE CashRegisterId=@CashRegisterId",
+            SELECT_LAST_Z_REPORT_DOCUMENT_ID = "SELECT COALESCE(MAX(ToDocumentId), 0) FROM ZReport WHERE CashRegisterId=@CashRegisterId",
             SELECT_LAST_Z_REPORT_NUMBER = "SELECT COALESCE(MAX(Number), 0) FROM ZReport WHERE CashRegisterId=@CashRegisterId";
 
         static readonly string INSERT = "INSERT INTO ZReport (CashRegisterId, Number, FromDocumentId, ToDocumentId, DateCreated) OUTPUT INSERTED.[Id] VALUES (@CashRegisterId, @Number, @FromDocumentId, @ToDocumentId, @DateCreated)";

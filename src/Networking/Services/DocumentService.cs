@@ -356,7 +356,7 @@ namespace Brinevex.Networking.Services
         public void ClockOut(CashRegister cashRegister, IEnumerable<object> usersIds)
         {
             // Start Clock Out
-            documentRepository.ClockOut(CurrentCashRegister.Id, usersIds);
+            documentRepository.ClockOut(cashRegister.Id, usersIds);
         }
 
         public int GetDefaultSalesDocumentCounter()

@@ -38,8 +38,7 @@ namespace Brinevex.Networking.Validators
 
                 if (product.Barcodes?.Any() == true)
                 {
-                    // A barcode with a null value makes this throw.
-                    var barcode = product.Barcodes.FirstOrDefault(x => x.Value.Length > 128);
+                    var barcode = product.Barcodes.FirstOrDefault(x => x.Value?.Length > 128);
 
                     if (barcode != null)
                     {

@@ -48,7 +48,7 @@ CREATE TABLE DocumentCategory (
 );
 
 CREATE TABLE DocumentType (
-    Id                 INTEGER PRIMARY KEY,   -- Id 1 = purchase type, Id 3 = inventory count (hard-coded)
+    Id                 INTEGER PRIMARY KEY,   -- Id 1 = purchase type (hard-coded)
     Code               TEXT    NOT NULL,
     Name               TEXT    NOT NULL,
     StockDirection     INTEGER NOT NULL,      -- 0 none, 1 in, 2 out

@@ -47,6 +47,8 @@ namespace Brinevex.Tests.Local
                 Assert.NotNull(read.DateCreated);
                 Assert.Equal(read.DateCreated, read.DateUpdated);
                 Assert.Equal(new[] { "Products:2", "Drinks:3", "Cola:5" }, service.GetCustomerDiscounts(customer).Select(x => x.Item.Name + ":" + x.Value.ToString("0")));
+                // For one product, only the discount on that product; the group Drinks has the same id as Cola.
+                Assert.Equal("Cola", Assert.Single(service.GetCustomerDiscounts(customer, cola)).Item.Name);
                 Assert.Equal(new[] { "L-1", "L-2" }, service.GetLoyaltyCards(customer.Id));
                 Assert.Equal(customer.Id, service.FindbyLoyaltyCard("L-2").Id);
                 Assert.Null(service.FindbyLoyaltyCard("L-9"));

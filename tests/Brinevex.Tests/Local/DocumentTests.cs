@@ -94,6 +94,16 @@ namespace Brinevex.Tests.Local
             return document;
         }
 
+        /// <summary>Runs SQL on the file, for rows that no service writes.</summary>
+        public void Execute(string sql)
+        {
+            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + File))
+            {
+                connection.Open();
+                new System.Data.SQLite.SQLiteCommand(sql, connection).ExecuteNonQuery();
+            }
+        }
+
         public void Dispose()
         {
             Documents.Dispose();
@@ -218,6 +228,9 @@ namespace Brinevex.Tests.Local
                 var purchaseDate = shop.Documents.GetLastPurchaseDate(new object[] { shop.Bread.Id, shop.Cola.Id }).Single();
                 Assert.Equal(shop.Bread.Id, purchaseDate.Id);
                 Assert.Equal(purchase.Date, purchaseDate.Date);
+                Assert.Equal(1, shop.Documents.GetNumberOfInventoryCounts());
+                // Every type of the inventory category counts, not only type 3.
+                shop.Execute("INSERT INTO DocumentType SELECT 5, 'IN2', Name, StockDirection, EditorType, PrintTemplate, PriceType, LanguageKey, DocumentCategoryId, WarehouseId FROM DocumentType WHERE Id = 3; UPDATE Document SET DocumentTypeId = 5 WHERE DocumentTypeId = 3");
                 Assert.Equal(1, shop.Documents.GetNumberOfInventoryCounts());
             }
         }

@@ -52,6 +52,13 @@ namespace Brinevex.Tests.Local
                 Assert.Equal(7m, stock.GetStockQuantity(shop.Cola.Id, 1L, Day.AddDays(1.5)));
                 Assert.Equal(8m, stock.GetStockQuantity(shop.Cola.Id, 1L, Day.AddDays(2.5)));
                 Assert.Equal(6m, stock.GetStockQuantity(shop.Cola.Id, 1L, Day.AddDays(5)));
+
+                // A service on another file leaves this one on its own file.
+                using (var other = new Shop())
+                using (new StockService(other.File))
+                {
+                    Assert.Equal(8m, stock.GetStockQuantity(shop.Cola.Id, 1L));
+                }
             }
         }
 
@@ -110,6 +117,13 @@ namespace Brinevex.Tests.Local
                 stock.FixExpectedQantity(history[1]);
                 Assert.Equal(6m, stock.GetStockQuantity(shop.Cola.Id, 1L));
                 Assert.True(stock.GetStockHistory(shop.Cola, shop.Warehouse, Day, Day.AddDays(4)).ElementAt(2).IsMatchingExpectedQuantity);
+
+                // The history lists one warehouse's movements only.
+                shop.Execute("INSERT INTO Warehouse (Id, Name) VALUES (2, 'Store')");
+                var elsewhere = shop.Document(1, Day.AddDays(1.5), null, shop.Item(shop.Cola, 50));
+                elsewhere.Warehouse = new Warehouse { Id = 2L };
+                shop.Documents.InsertDocument(elsewhere);
+                Assert.Equal(4, stock.GetStockHistory(shop.Cola, shop.Warehouse, Day, Day.AddDays(4)).Count());
             }
         }
     }

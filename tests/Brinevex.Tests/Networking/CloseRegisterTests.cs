@@ -18,6 +18,11 @@ namespace Brinevex.Tests.Networking
             registers.InsertStartingCash(new StartingCashRecord { User = new User { Id = 1 }, CashRegister = registers.Current, Amount = 100m, DateCreated = DateTime.Now });
             var tea = shop.Product("Tea", 12.2m, new Tax { Name = "VAT", Rate = 22m, IsEnabled = true });
             var sale = shop.Insert("SAL", DateTime.Today, (tea, 2m));
+            var till2 = new CashRegister { Name = "Till 2" };
+            registers.Insert(till2);
+            var other = shop.New("SAL", DateTime.Today, shop.Cash, (tea, 3m));
+            other.CashRegister = till2;
+            shop.Documents.InsertDocument(other);
             var refund = shop.Insert("REF", DateTime.Today, (tea, 1m));
 
             var z = registers.CloseRegister();
@@ -61,11 +66,17 @@ namespace Brinevex.Tests.Networking
             stored.Payments.Add(new Payment(shop.Cash, 5m) { Date = DateTime.Today });
             shop.Documents.UpdateDocument(stored);
             Assert.Equal(5m, Assert.Single(Assert.Single(reports.GetOpenCreditPaymentsCollections()).Payments).Amount);
+            // A report with only a refund has no first or last sale, also once later sales exist.
+            shop.Insert("REF", DateTime.Today, (tea, 1m));
+            registers.CloseRegister();
             var next = shop.Insert("SAL", DateTime.Today, (tea, 1m));
-            var z2 = registers.CloseRegister();
-            Assert.Equal(next.Id, z2.FromDocumentId);
+            var z3 = registers.CloseRegister();
+            Assert.Equal(next.Id, z3.FromDocumentId);
             Assert.Empty(reports.GetOpenCreditPaymentsCollections());
-            Assert.Equal(5m, Assert.Single(Assert.Single(reports.GetBusinessDayReport(2).CreditPaymentsCollected).Payments).Amount);
+            var refundsOnly = reports.GetBusinessDayReport(2);
+            Assert.Equal(5m, Assert.Single(Assert.Single(refundsOnly.CreditPaymentsCollected).Payments).Amount);
+            Assert.Null(refundsOnly.FromDocumentNumber);
+            Assert.Null(refundsOnly.ToDocumentNumber);
         }
     }
 }

@@ -43,6 +43,7 @@ namespace Brinevex.Tests.Networking
             Assert.NotNull(stored.DateCreated);
             Assert.Equal(new[] { "Drinks:10", "Products:2", "Tea:5" },
                 service.GetCustomerDiscounts(customer).Select(x => x.Item.Name + ":" + x.Value.ToString("0")).OrderBy(x => x));
+            Assert.Equal("Tea", Assert.Single(service.GetCustomerDiscounts(customer, tea)).Item.Name);
             Assert.Equal(new[] { "C-1", "C-2" }, service.GetLoyaltyCards(customer.Id).OrderBy(x => x));
             Assert.Equal(customer.Id, service.FindbyLoyaltyCard("c-2").Id);
             Assert.Null(service.FindbyLoyaltyCard("C-3"));

@@ -77,6 +77,15 @@ namespace Brinevex.Tests.Networking
             Documents.InsertDocument(document);
             return document;
         }
+
+        /// <summary>Runs SQL on the database, for rows that no service writes.</summary>
+        public void Execute(string sql)
+        {
+            using (var connector = new Brinevex.Data.Connector())
+            {
+                connector.Execute(sql);
+            }
+        }
     }
 
     public class DocumentTests
@@ -197,9 +206,17 @@ namespace Brinevex.Tests.Networking
 
             Assert.Equal("1", shop.Documents.GetNextCashReceiptNumber());
             Assert.Equal("2", shop.Documents.GetNextCashReceiptNumber());
+            // Registers taking numbers at the same time each get their own.
+            var receipts = new System.Collections.Concurrent.ConcurrentBag<string>();
+            System.Threading.Tasks.Parallel.For(0, 40, i => receipts.Add(shop.Documents.GetNextCashReceiptNumber()));
+            Assert.Equal(40, receipts.Distinct().Count());
             shop.Documents.SaveDefaultDocumentCounter(41);
             Assert.Equal(41, shop.Documents.GetDefaultSalesDocumentCounter());
             Assert.EndsWith("-000042", shop.Documents.GetNextDocumentNumber(shop.New("SAL", DateTime.Today, null)));
+
+            // Every type of the inventory category counts, not only type 3.
+            shop.Execute("INSERT INTO DocumentType SELECT 5, N'IN2', Name, StockDirection, EditorType, PrintTemplate, PriceType, LanguageKey, DocumentCategoryId, WarehouseId FROM DocumentType WHERE Id = 3; UPDATE Document SET DocumentTypeId = 5 WHERE DocumentTypeId = 3");
+            Assert.Equal(1, shop.Documents.GetNumberOfInventoryCounts());
         }
 
         [Fact]
@@ -250,7 +267,10 @@ namespace Brinevex.Tests.Networking
             Assert.Equal(70m, Assert.Single(Assert.Single(shop.Documents.GetShiftReports()).Payments).Amount);
             Assert.Empty(shop.Documents.GetShiftReports(day.AddMinutes(1)));
 
-            shop.Documents.ClockOut(null, new object[] { 1 });
+            // Clocking out on the other register leaves this register's shift open.
+            shop.Documents.ClockOut(till2, new object[] { 1 });
+            Assert.Equal(70m, Assert.Single(shop.Documents.GetShiftReport(1).Payments).Amount);
+            shop.Documents.ClockOut(new CashRegister { Id = 1 }, new object[] { 1 });
             Assert.Null(shop.Documents.GetShiftReport(1));
             Assert.Empty(shop.Documents.GetShiftReports());
             Assert.Equal(70m, Assert.Single(Assert.Single(shop.Documents.GetUserTotalShiftReports(day)).Payments).Amount);

@@ -50,6 +50,13 @@ namespace Brinevex.Tests.Networking
             Assert.Equal(10m, stock.GetStockQuantity(tea.Id, 1));
             Assert.Equal(6m, stock.ResetStockQuantities(tea.Id, 1));
             Assert.Equal(6m, stock.GetStockQuantity(tea.Id, 1));
+
+            // The history lists one warehouse's movements only.
+            shop.Execute("INSERT INTO Warehouse (Id, Name) VALUES (2, N'Store')");
+            var elsewhere = shop.New("PUR", day.AddDays(1), null, (tea, 50m));
+            elsewhere.Warehouse = new Warehouse { Id = 2 };
+            shop.Documents.InsertDocument(elsewhere);
+            Assert.Equal(4, stock.GetStockHistory(tea, main, day, day.AddDays(9)).Count());
         }
 
         [Fact]

@@ -17,10 +17,10 @@ namespace Brinevex.Storage.Local.Data
         static readonly string APPLICATION_PROPERTY_TABLE_EXISTS = "SELECT name FROM sqlite_master WHERE type='table' AND name='ApplicationProperty'";
 
         /// <summary>
-        /// Static, so the check is shared by all instances and data files. Only a found table is
-        /// cached; while missing, each access queries sqlite_master again.
+        /// Kept per instance, as each has its own data file. Only a found table is cached; while
+        /// missing, each access queries sqlite_master again.
         /// </summary>
-        static bool? _applicationTableExists;
+        bool? _applicationTableExists;
 
         bool ApplicationPropertiesTableExists
         {

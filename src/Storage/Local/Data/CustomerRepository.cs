@@ -73,7 +73,7 @@ namespace Brinevex.Storage.Local.Data
                                                                         UNION ALL
                                                                         SELECT D.Type, D.Uid, D.Value, P.Name FROM CustomerDiscount D INNER JOIN Product P ON P.Id = D.Uid AND D.Type = 0 WHERE D.CustomerId=:id";
 
-        private static readonly string SELECT_CUSTOMER_DISCOUNTS_BY_PRODUCT_ID = SELECT_CUSTOMER_DISCOUNTS + @" AND Uid=:ProductId";
+        private static readonly string SELECT_CUSTOMER_DISCOUNTS_BY_PRODUCT_ID = "SELECT * FROM (" + SELECT_CUSTOMER_DISCOUNTS + @") AS T WHERE T.Type = 0 AND T.Uid=:ProductId";
         private static readonly string DELETE_CUSTOMER_DISCOUNTS = "DELETE FROM CustomerDiscount WHERE CustomerId=:Id";
         private static readonly string INSERT_CUSTOMER_DISCOUNT = "INSERT OR REPLACE INTO CustomerDiscount (CustomerId, Type, Uid, Value) VALUES (:CustomerId, :Type, :Id, :Value)";
 

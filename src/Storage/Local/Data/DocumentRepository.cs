@@ -197,7 +197,7 @@ namespace Brinevex.Storage.Local.Data
             DELETE_DOCUMENT_ITEM = "DELETE FROM DocumentItem WHERE Id = :Id",
             GET_LAST_DOCUMENT_ID = "SELECT seq FROM sqlite_sequence WHERE name='Document'",
             GET_LAST_DOCUMENT_ID_BY_DOCUMENT_TYPE = "SELECT MAX(Id) FROM Document WHERE DocumentTypeId=:DocumentTypeId AND STRFTIME('%Y', Date) = :Year",
-            GET_NUMBER_OF_INVENTORY_COUNTS = "SELECT COUNT(*) FROM Document WHERE DocumentTypeId=" + DOCUMENT_CATEGORY_INVENTORY_ID,
+            GET_NUMBER_OF_INVENTORY_COUNTS = "SELECT COUNT(*) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId=" + DOCUMENT_CATEGORY_INVENTORY_ID,
             GET_DOCUMENT_TAX_AMOUNTS = "SELECT T.Id, T.Code, T.Name, T.Rate, T.IsFixed, T.IsTaxOnTotal, SUM(DIT.Amount) FROM DocumentItem DI INNER JOIN DocumentItemTax DIT ON DIT.DocumentItemId = DI.Id INNER JOIN Tax T ON T.Id = DIT.TaxId WHERE DI.DocumentId=:Id GROUP BY T.Id",
             CLOSE_OPEN_PAYMENTS = "UPDATE Payment SET ZReportId = :Id WHERE ZReportId IS NULL";
 

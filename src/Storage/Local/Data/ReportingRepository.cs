@@ -194,16 +194,11 @@ namespace Brinevex.Storage.Local.Data
         private static readonly string SELECT_LAST_OPEN_SALE_IN_DAY = @"SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id > (SELECT COALESCE(MAX(ToDocumentId),0) FROM ZReport))";
 
         /// <summary>
-        /// Only the lower bound of the Z report is applied. Since MIN is taken, the upper bound
-        /// does not change the result when the report contains a sale.
+        /// Both bounds of the Z report are applied, so a report without a sale gives no number.
         /// </summary>
-        private static readonly string SELECT_FIRST_SALE_IN_Z_REPORT = @"SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE Number=:Number))";
+        private static readonly string SELECT_FIRST_SALE_IN_Z_REPORT = @"SELECT Number FROM Document WHERE Id = (SELECT MIN(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE Number=:Number) AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE Number=:Number))";
 
-        /// <summary>
-        /// Only the upper bound is applied, which is enough for MAX as long as the report contains
-        /// a sale.
-        /// </summary>
-        private static readonly string SELECT_LAST_SALE_IN_Z_REPORT = @"SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE Number=:Number))";
+        private static readonly string SELECT_LAST_SALE_IN_Z_REPORT = @"SELECT Number FROM Document WHERE Id = (SELECT MAX(D.Id) FROM Document D INNER JOIN DocumentType DT ON DT.Id = D.DocumentTypeId WHERE DT.DocumentCategoryId = 2 AND DT.StockDirection = 2 AND D.Id >= (SELECT FromDocumentId FROM ZReport WHERE Number=:Number) AND D.Id <= (SELECT ToDocumentId FROM ZReport WHERE Number=:Number))";
 
         private static readonly string SELECT_SHIFT_REPORTS_COLUMNS = @"SELECT  U.Id, 
                                                                                 U.FirstName, 

@@ -96,8 +96,7 @@ namespace Brinevex.Pos.Stock.Local.Data
 
         /// <summary>
         /// The previous quantity is passed in as a constant column, so every row carries the same
-        /// opening balance and the extractor reads it from the first row only. Rows are not
-        /// filtered by warehouse.
+        /// opening balance and the extractor reads it from the first row only.
         /// </summary>
         private static readonly string GET_STOCK_HISTORY = @"SELECT DC.Id, 
                                                                     DC.Name, 
@@ -130,7 +129,7 @@ namespace Brinevex.Pos.Stock.Local.Data
                                                                     INNER JOIN DocumentCategory DC ON DC.Id = DT.DocumentCategoryId
                                                                     INNER JOIN Product P ON P.Id = I.ProductId
                                                                     LEFT JOIN Customer C ON C.Id = D.CustomerId
-                                                            WHERE   I.ProductId=:ProductId AND D.StockDate >=:Start AND D.StockDate <:End AND DT.StockDirection <> 0
+                                                            WHERE   I.ProductId=:ProductId AND D.WarehouseId=:WarehouseId AND D.StockDate >=:Start AND D.StockDate <:End AND DT.StockDirection <> 0
                                                             ORDER   BY D.StockDate";
 
         private static readonly string _STOCK_HISTORY_COLUMNS = @"SELECT    D.Id, 
@@ -331,6 +330,7 @@ namespace Brinevex.Pos.Stock.Local.Data
 
             return this.GetList(GET_STOCK_HISTORY, new[] {
                 new SQLiteQueryParameter("ProductId", productId),
+                new SQLiteQueryParameter("WarehouseId", warehouseId),
                 new SQLiteQueryParameter("Start", start),
                 new SQLiteQueryParameter("End", end),
                 new SQLiteQueryParameter("PreviousQuantity", previousQuantity)

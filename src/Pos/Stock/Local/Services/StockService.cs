@@ -12,11 +12,7 @@ namespace Brinevex.Pos.Stock.Local.Services
     /// </summary>
     public class StockService : Storage.Local.Services.LocalService, IStockService
     {
-        /// <summary>
-        /// Static, so each constructed instance replaces the repository used by all instances,
-        /// including ones built with a different data file.
-        /// </summary>
-        private static StockRepository stockRepository;
+        private StockRepository stockRepository;
 
         public StockService()
         {

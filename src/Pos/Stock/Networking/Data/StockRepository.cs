@@ -141,7 +141,7 @@ namespace Brinevex.Pos.Stock.Networking.Data
                                                                     INNER JOIN DocumentCategory DC ON DC.Id = DT.DocumentCategoryId
                                                                     INNER JOIN Product P ON P.Id = I.ProductId
                                                                     LEFT JOIN Customer C ON C.Id = D.CustomerId
-                                                            WHERE   I.ProductId=@ProductId AND D.StockDate >=@Start AND D.StockDate < @End AND DT.StockDirection <> 0       
+                                                            WHERE   I.ProductId=@ProductId AND D.WarehouseId=@WarehouseId AND D.StockDate >=@Start AND D.StockDate < @End AND DT.StockDirection <> 0       
                                                             ORDER   BY D.StockDate";
         /// <summary>
         /// Column layout shared by both inventory lookups and read by StockHistoryItemRowMapper by
@@ -356,6 +356,7 @@ namespace Brinevex.Pos.Stock.Networking.Data
             return GetList<StockHistoryItem>(GET_STOCK_HISTORY, new[]
             {
                 new QueryParameter("ProductId", productId),
+                new QueryParameter("WarehouseId", warehouseId),
                 new QueryParameter("Start", start),
                 new QueryParameter("End", end),
                 new QueryParameter("PreviousQuantity", previousQuantity)
