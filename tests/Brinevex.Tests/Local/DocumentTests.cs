@@ -97,10 +97,9 @@ namespace Brinevex.Tests.Local
         /// <summary>Runs SQL on the file, for rows that no service writes.</summary>
         public void Execute(string sql)
         {
-            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + File))
+            using (var connector = new Brinevex.Data.SQLite.Connector(File))
             {
-                connection.Open();
-                new System.Data.SQLite.SQLiteCommand(sql, connection).ExecuteNonQuery();
+                connector.Execute(sql, null, null);
             }
         }
 
