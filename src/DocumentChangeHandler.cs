@@ -14,18 +14,18 @@ internal class DocumentChangeHandler
         documentRepository = repository;
     }
 
-    internal void OnDocumentAdded(Document arg)
+    internal void OnDocumentAdded(Document document)
     {
-        documentRepository.Insert(arg);
+        documentRepository.Insert(document);
     }
 
-    internal void OnDocumentModified(Document arg)
+    internal void OnDocumentModified(Document document)
     {
-        documentRepository.Update(arg);
+        documentRepository.Update(document);
     }
 
-    internal void OnDocumentRemoved(Document arg)
+    internal void OnDocumentRemoved(Document document)
     {
-        documentRepository.Delete(arg.Id);
+        documentRepository.Delete(document.Id);
     }
 }
