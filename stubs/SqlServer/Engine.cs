@@ -141,7 +141,7 @@ namespace System.Data.SqlClient
         {
             public override object Invoke(object[] args)
             {
-                if (!(args[0] is string password) || !(args[1] is byte[] stored) || stored.Length != SaltLength + 32)
+                if (!(args[0] is string password) || !(args[1] is byte[] stored) || stored.Length != SaltLength + SHA256.HashSizeInBytes)
                 {
                     return 0L;
                 }
