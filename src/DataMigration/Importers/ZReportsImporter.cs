@@ -16,9 +16,9 @@ namespace DataMigration.Importers
 
             foreach (var zReport in zReports)
             {
-                var localZReport = CopyFrom(context, zReport);
+                var targetZReport = CopyFrom(context, zReport);
 
-                context.Target.ZReportService.Insert(localZReport);
+                context.Target.ZReportService.Insert(targetZReport);
             }
 
             // Runs only after all reports are inserted, so documents and payments can be linked to
