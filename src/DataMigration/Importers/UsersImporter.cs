@@ -40,7 +40,7 @@ namespace DataMigration.Importers
 
             // Raises the admin to the highest access level found in the source. An empty source
             // list makes Max throw.
-            var maxAccessLevel = users.Max(x => (int)x.AccessLevel);
+            var maxAccessLevel = users.Max(x => x.AccessLevel);
 
             if (adminUser.AccessLevel < maxAccessLevel)
             {
