@@ -10,7 +10,7 @@ namespace DataMigration.Importers
     [Importer(ImportOrder.AfterCleanup)]
     public class PaymentTypeImporter : IDataImporter
     {
-        private static Brinevex.Networking.Validators.PaymentTypeValidator validator = new Brinevex.Networking.Validators.PaymentTypeValidator();
+        private static PaymentTypeValidator validator = new PaymentTypeValidator();
 
         public string DisplayMessage => "Importing payment types...";
 

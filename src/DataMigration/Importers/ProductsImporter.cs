@@ -10,7 +10,7 @@ namespace DataMigration.Importers
     [Importer(ImportOrder.Products)]
     internal class ProductsImporter : IDataImporter
     {
-        private static Brinevex.Networking.Validators.ProductValidator productValidator = new Brinevex.Networking.Validators.ProductValidator();
+        private static ProductValidator productValidator = new ProductValidator();
         private static ProductGroupValidator productGroupValidator = new ProductGroupValidator();
 
         public string DisplayMessage => "Importing products...";

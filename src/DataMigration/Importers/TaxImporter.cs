@@ -11,7 +11,7 @@ namespace DataMigration.Importers
     [Importer(ImportOrder.AfterCleanup)]
     internal class TaxImporter : IDataImporter
     {
-        private static Brinevex.Networking.Validators.TaxValidator validator = new Brinevex.Networking.Validators.TaxValidator();
+        private static TaxValidator validator = new TaxValidator();
 
         public string DisplayMessage => "Importing taxes...";
 

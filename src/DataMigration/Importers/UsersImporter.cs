@@ -12,7 +12,7 @@ namespace DataMigration.Importers
     [Importer(ImportOrder.AfterCleanup)]
     public class UsersImporter : IDataImporter
     {
-        private static Brinevex.Networking.Validators.UserValidator validator = new Brinevex.Networking.Validators.UserValidator();
+        private static UserValidator validator = new UserValidator();
 
         public string DisplayMessage => "Importing users...";
 
@@ -99,7 +99,7 @@ namespace DataMigration.Importers
         private static string GetRandomPassword()
         {
             // Waits 50 ms before each password is made, so every new user adds that delay.
-            System.Threading.Thread.Sleep(50);
+            Thread.Sleep(50);
             return Guid.NewGuid().ToString("N");
         }
     }
