@@ -95,7 +95,7 @@ namespace Brinevex.Pos.Stock.Networking.Data.RowMappers
                 // The same tax is repeated once per barcode row, so it is added only once.
                 if (!product.Taxes.Any(x => x.Id.Equals(taxId)))
                 {
-                    ((List<Tax>)product.Taxes).Add(new Tax
+                    product.Taxes.Add(new Tax
                     {
                         Id = taxId,
                         Name = reader.GetString(8),
