@@ -335,9 +335,7 @@ namespace Brinevex.Pos.Stock.Networking.Data
             // document, and the count contributes 0.
             parameters.Add(new QueryParameter("StockDate", lastStocktaking?.Document.StockDate));
 
-            var value = Convert.ToDecimal(Get<object>(SELECT_QUANTITY_FROM_STOCK_DATE, parameters)) + (lastStocktaking?.Quantity ?? 0);
-
-            return value;
+            return Convert.ToDecimal(Get<object>(SELECT_QUANTITY_FROM_STOCK_DATE, parameters)) + (lastStocktaking?.Quantity ?? 0);
         }
 
         /// <summary>
