@@ -229,7 +229,7 @@ namespace Brinevex.Pos.Stock.Local.Data
                    new SQLiteQueryParameter("NegativeQuantities", filter.NegativeQuantities),
                    new SQLiteQueryParameter("NonZeroQuantities", filter.NonZeroQuantities),
                    new SQLiteQueryParameter("ZeroQuantities", filter.ZeroQuantities)
-            }.ToList();
+            };
 
             // A non-empty Wildcard takes precedence, and Name, Code and Barcode are then ignored.
             if (string.IsNullOrEmpty(filter.Wildcard))
@@ -264,7 +264,7 @@ namespace Brinevex.Pos.Stock.Local.Data
         {
             var parameters = new List<SQLiteQueryParameter> {
                 new SQLiteQueryParameter("ProductId", productId),
-                new SQLiteQueryParameter("WarehouseId", warehouseId) }.ToList();
+                new SQLiteQueryParameter("WarehouseId", warehouseId) };
 
 
             // A null sum means no documents, giving 0.
@@ -309,7 +309,7 @@ namespace Brinevex.Pos.Stock.Local.Data
                 new SQLiteQueryParameter("ProductId", productId),
                 new SQLiteQueryParameter("WarehouseId", warehouseId),
                 new SQLiteQueryParameter("End", date)
-            }.ToList();
+            };
 
             // The same parameter list is reused, and the extra ProductId, WarehouseId and End
             // values serve the second query too.
