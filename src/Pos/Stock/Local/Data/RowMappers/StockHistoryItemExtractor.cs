@@ -91,15 +91,15 @@ namespace Brinevex.Pos.Stock.Local.Data.RowMappers
                         // A count sets the balance absolutely; the item's Quantity becomes the
                         // difference from the prior balance. Example: previous 10, counted 8 gives
                         // -2 and a new balance of 8.
-                        var change = histItem.Quantity;
+                        var countedQuantity = histItem.Quantity;
 
-                        histItem.Quantity = change - histItem.PreviousStockQuantity;
+                        histItem.Quantity = countedQuantity - histItem.PreviousStockQuantity;
 
                         // Marks whether the stored expected quantity still matches the running
                         // balance, which FixExpectedQuantity can realign.
                         histItem.IsMatchingExpectedQuantity = histItem.DocumentItem.ExpectedQuantity == histItem.PreviousStockQuantity;
 
-                        quantity = change;
+                        quantity = countedQuantity;
                     }
 
                     histItem.QuantityInStock = quantity.Value;
