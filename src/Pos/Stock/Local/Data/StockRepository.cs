@@ -313,12 +313,12 @@ namespace Brinevex.Pos.Stock.Local.Data
 
             // The same parameter list is reused, and the extra ProductId, WarehouseId and End
             // values serve the second query too.
-            var stock = this.Get(SELECT_LAST_INVENTORY_STOCK_HISTORY_ITEM, parameters, stockHistoryItemRowMapper);
+            var lastStocktaking = this.Get(SELECT_LAST_INVENTORY_STOCK_HISTORY_ITEM, parameters, stockHistoryItemRowMapper);
 
-            parameters.Add(new SQLiteQueryParameter("StockDate", stock?.Document.StockDate));
+            parameters.Add(new SQLiteQueryParameter("StockDate", lastStocktaking?.Document.StockDate));
 
             return Convert.ToDecimal(this.Get<double>(SELECT_QUANTITY_FROM_STOCK_DATE,
-                parameters )) + (stock?.Quantity ?? 0);
+                parameters )) + (lastStocktaking?.Quantity ?? 0);
         }
 
 
