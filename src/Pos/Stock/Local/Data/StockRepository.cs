@@ -229,7 +229,7 @@ namespace Brinevex.Pos.Stock.Local.Data
                    new SQLiteQueryParameter("NegativeQuantities", filter.NegativeQuantities),
                    new SQLiteQueryParameter("NonZeroQuantities", filter.NonZeroQuantities),
                    new SQLiteQueryParameter("ZeroQuantities", filter.ZeroQuantities)
-            }.ToList();
+            };
 
             // A non-empty Wildcard takes precedence, and Name, Code and Barcode are then ignored.
             if (string.IsNullOrEmpty(filter.Wildcard))
@@ -264,7 +264,7 @@ namespace Brinevex.Pos.Stock.Local.Data
         {
             var parameters = new List<SQLiteQueryParameter> {
                 new SQLiteQueryParameter("ProductId", productId),
-                new SQLiteQueryParameter("WarehouseId", warehouseId) }.ToList();
+                new SQLiteQueryParameter("WarehouseId", warehouseId) };
 
 
             // A null sum means no documents, giving 0.
@@ -309,16 +309,16 @@ namespace Brinevex.Pos.Stock.Local.Data
                 new SQLiteQueryParameter("ProductId", productId),
                 new SQLiteQueryParameter("WarehouseId", warehouseId),
                 new SQLiteQueryParameter("End", date)
-            }.ToList();
+            };
 
             // The same parameter list is reused, and the extra ProductId, WarehouseId and End
             // values serve the second query too.
-            var stock = this.Get(SELECT_LAST_INVENTORY_STOCK_HISTORY_ITEM, parameters, stockHistoryItemRowMapper);
+            var lastStocktaking = this.Get(SELECT_LAST_INVENTORY_STOCK_HISTORY_ITEM, parameters, stockHistoryItemRowMapper);
 
-            parameters.Add(new SQLiteQueryParameter("StockDate", stock?.Document.StockDate));
+            parameters.Add(new SQLiteQueryParameter("StockDate", lastStocktaking?.Document.StockDate));
 
             return Convert.ToDecimal(this.Get<double>(SELECT_QUANTITY_FROM_STOCK_DATE,
-                parameters )) + (stock?.Quantity ?? 0);
+                parameters )) + (lastStocktaking?.Quantity ?? 0);
         }
 
 
