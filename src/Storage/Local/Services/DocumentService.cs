@@ -68,7 +68,7 @@ namespace Brinevex.Storage.Local.Services
         private PaymentTypeRepository paymentTypeRepository = new PaymentTypeRepository();
         private DocumentRepository documentRepository = new DocumentRepository();
         private CounterRepository counterRepository = new CounterRepository();
-        private DocumentTypeRepository documentTypeRespository = new DocumentTypeRepository();
+        private DocumentTypeRepository documentTypeRepository = new DocumentTypeRepository();
 
         #endregion Fields
 
@@ -96,7 +96,7 @@ namespace Brinevex.Storage.Local.Services
             this.paymentTypeRepository = this.InitializeRepository<PaymentTypeRepository>();
             this.documentRepository = this.InitializeRepository<DocumentRepository>();
             this.counterRepository = this.InitializeRepository<CounterRepository>();
-            this.documentTypeRespository = this.InitializeRepository<DocumentTypeRepository>();
+            this.documentTypeRepository = this.InitializeRepository<DocumentTypeRepository>();
         }
 
         #region IDocumentService
@@ -283,7 +283,7 @@ namespace Brinevex.Storage.Local.Services
         {
             if (this._documentCategories == null)
             {
-                this._documentCategories = this.documentTypeRespository.GetDocumentCategories();
+                this._documentCategories = this.documentTypeRepository.GetDocumentCategories();
             }
 
             return this._documentCategories;
@@ -319,7 +319,7 @@ namespace Brinevex.Storage.Local.Services
         {
             if (_documentTypes == null)
             {
-                _documentTypes = this.documentTypeRespository.All();
+                _documentTypes = this.documentTypeRepository.All();
             }
 
             return _documentTypes;
