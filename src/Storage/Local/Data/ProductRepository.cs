@@ -729,11 +729,11 @@ namespace Brinevex.Storage.Local.Data
                                 queryParameters.Add(new SQLiteQueryParameter("Rank", product.Rank));
                                 queryParameters.Add(new SQLiteQueryParameter("LastPurchasePrice", product.Cost));
 
-                                long rows = 0;
+                                long rowId = 0;
 
-                                connector.Execute(INSERT_PRODUCT, queryParameters, connection, out rows);
+                                connector.Execute(INSERT_PRODUCT, queryParameters, connection, out rowId);
 
-                                product.Id = rows;
+                                product.Id = rowId;
                                 
                                 // Add tax, barcodes
                                 AddProductTax(product, connector, connection);
@@ -878,9 +878,9 @@ namespace Brinevex.Storage.Local.Data
                                         new SQLiteQueryParameter("Rank", rank)});
         }
 
-        public void SetProductGroupRank(object productId, int rank)
+        public void SetProductGroupRank(object productGroupId, int rank)
         {
-            Execute(SET_GROUP_RANK, new[] { new SQLiteQueryParameter("Id", productId),
+            Execute(SET_GROUP_RANK, new[] { new SQLiteQueryParameter("Id", productGroupId),
                                         new SQLiteQueryParameter("Rank", rank)});
         }
 
