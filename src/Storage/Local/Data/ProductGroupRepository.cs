@@ -71,9 +71,9 @@ namespace Brinevex.Storage.Local.Data
         {
             foreach (var childId in GetList<long>(GET_CHILD_GROUP_ID, SQLiteQueryParameter.Single("Id", id)))
             {
-                foreach (var n in GetChildGroups(childId))
+                foreach (var descendantId in GetChildGroups(childId))
                 {
-                    yield return n;
+                    yield return descendantId;
                 }
                 yield return childId;
             }

@@ -119,22 +119,22 @@ namespace Brinevex.Storage.Local.Services
 
             for (int i = 0; i < product.Taxes.Count; i++)
             {
-                var r = product.Taxes[i];
+                var tax = product.Taxes[i];
                 // Taxes are compared by rate, not by id, so an imported rate of the same value
                 // reuses the stored tax.
-                var t = taxRates.FirstOrDefault(x => x.RateEquals(r));
+                var knownTax = taxRates.FirstOrDefault(x => x.RateEquals(tax));
 
-                if (t == null)
+                if (knownTax == null)
                 {
                     // An unknown rate loses its id and is added to the list, so later products
                     // with the same rate in this import share this one object.
-                    t = r;
-                    t.Id = null;
-                    taxRates.Add(t);
+                    knownTax = tax;
+                    knownTax.Id = null;
+                    taxRates.Add(knownTax);
                 }
                 else
                 {
-                    product.Taxes[i] = t;
+                    product.Taxes[i] = knownTax;
                 }
             }
         }
@@ -149,9 +149,9 @@ namespace Brinevex.Storage.Local.Services
             {
                 yield return id;
 
-                foreach (long n in GetChildGroupIds(id))
+                foreach (long descendantId in GetChildGroupIds(id))
                 {
-                    yield return n;
+                    yield return descendantId;
                 }
             }
         }

@@ -57,9 +57,9 @@ namespace Brinevex.Storage.Local.Services
         {
             var dictionary = new Dictionary<String, Int32>();
 
-            foreach (var sk in this.GetSecurityKeys())
+            foreach (var securityKey in this.GetSecurityKeys())
             {
-                dictionary.Add(sk.Name, sk.Level);
+                dictionary.Add(securityKey.Name, securityKey.Level);
             }
 
             return dictionary;
