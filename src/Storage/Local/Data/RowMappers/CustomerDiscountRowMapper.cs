@@ -25,8 +25,8 @@ namespace Brinevex.Storage.Local.Data.RowMappers
                  {
                      Id = itemId,
                      Name = record.GetString(3)
-                 } as PosItem
-                : (PosItem)new ProductGroup()
+                 }
+                : new ProductGroup()
                 {
                     Id = itemId,
                     Name = record.GetString(3)

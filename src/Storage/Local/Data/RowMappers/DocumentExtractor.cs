@@ -197,7 +197,7 @@ namespace Brinevex.Storage.Local.Data.RowMappers
                                 IsTaxOnTotal = reader.GetBoolean(23)
                             };
 
-                            ((List<Tax>)item.Taxes).Add(itemTax);
+                            item.Taxes.Add(itemTax);
                         }
                     }
 
@@ -221,7 +221,7 @@ namespace Brinevex.Storage.Local.Data.RowMappers
                                 IsTaxOnTotal = reader.GetBoolean(82)
                             };
 
-                            ((List<Tax>)item.Product.Taxes).Add(productTax);
+                            item.Product.Taxes.Add(productTax);
                         }
                     }
                 }

@@ -18,7 +18,7 @@ namespace Brinevex.Storage.Local.Data.RowMappers
             // Ids. It is never added to the dictionary.
             var root = new ProductGroup
             {
-                Id = (object)0L
+                Id = 0L
             };
 
             var dic = new ProductGroupsDictionary
