@@ -62,15 +62,11 @@ namespace Brinevex.Storage.Local.Data
                 return null;
             }
 
-            ApplicationProperty result;
-
             using (var connector = new Connector(this.DataFile))
             {
-                result = connector.SelectEntity<ApplicationProperty>(SELECT_PROPERTY,
+                return connector.SelectEntity<ApplicationProperty>(SELECT_PROPERTY,
                     SQLiteQueryParameter.Single("Name", id));
             }
-
-            return result;
         }
 
         /// <summary>

@@ -497,7 +497,7 @@ namespace Brinevex.Storage.Local.Data
         /// </summary>
         public IEnumerable<Document> Search(DocumentSearchParameters search)
         {
-            var result = GetList(SEARCH_DOCUMENTS,
+            return GetList(SEARCH_DOCUMENTS,
                 new[]
                 {
                     new SQLiteQueryParameter("UserId", search.User?.Id),
@@ -512,8 +512,6 @@ namespace Brinevex.Storage.Local.Data
                     new SQLiteQueryParameter("PaidStatus", (int)search.PaidStatus)
                 },
             documentExtractor);
-
-            return result;
         }
 
         /// <summary>
@@ -522,9 +520,7 @@ namespace Brinevex.Storage.Local.Data
         /// </summary>
         public ShiftReport GetShiftReport(object userId)
         {
-            var result = GetList(SELECT_SHIFT_REPORT_BY_USER_ID, SQLiteQueryParameter.Single("UserId", userId), shiftReportExtractor).FirstOrDefault();
-
-            return result;
+            return GetList(SELECT_SHIFT_REPORT_BY_USER_ID, SQLiteQueryParameter.Single("UserId", userId), shiftReportExtractor).FirstOrDefault();
         }
 
         /// <summary>
@@ -532,16 +528,12 @@ namespace Brinevex.Storage.Local.Data
         /// </summary>
         public IEnumerable<ShiftReport> GetShiftReports()
         {
-            var result = GetList(SELECT_SHIFT_REPORTS, shiftReportExtractor);
-
-            return result;
+            return GetList(SELECT_SHIFT_REPORTS, shiftReportExtractor);
         }
 
         public IEnumerable<ShiftReport> GetShiftReports(DateTime date)
         {
-            var result = GetList(SELECT_SHIFT_REPORTS_BY_DATE, SQLiteQueryParameter.Single("Date", date), shiftReportExtractor);
-
-            return result;
+            return GetList(SELECT_SHIFT_REPORTS_BY_DATE, SQLiteQueryParameter.Single("Date", date), shiftReportExtractor);
         }
 
         public void ClockOut(IEnumerable<object> usersIds)

@@ -221,8 +221,7 @@ namespace Brinevex.Storage.Local.Services
 
         public string GetNextCashReceiptNumber()
         {
-            var number = counterRepository.Increment("Cash.Receipt");
-            return number.ToString();
+            return counterRepository.Increment("Cash.Receipt").ToString();
         }
 
         #endregion

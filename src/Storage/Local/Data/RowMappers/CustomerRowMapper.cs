@@ -14,7 +14,9 @@ namespace Brinevex.Storage.Local.Data.RowMappers
         {
             // Most address and contact fields may be NULL and map to null strings; Name, the flags
             // and DueDatePeriod must be present.
-            var result = new Customer()
+            // The country is built only when column 12 is not NULL; a row with no country leaves
+            // Country null, and then columns 13 and 14 are never read.
+            return new Customer()
             {
                 Id = record.GetValue(0),
                 Code = record.GetNullableString(1),
@@ -45,10 +47,6 @@ namespace Brinevex.Storage.Local.Data.RowMappers
                 DateCreated = record.GetNullableDateTime(22),
                 DateUpdated = record.GetNullableDateTime(23)
             };
-
-            // The country is built only when column 12 is not NULL; a row with no country leaves
-            // Country null, and then columns 13 and 14 are never read.
-            return result;
         }
     }
 }

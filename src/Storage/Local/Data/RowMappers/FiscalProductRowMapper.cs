@@ -14,15 +14,13 @@ namespace Brinevex.Storage.Local.Data.RowMappers
         public Product Map(SQLiteDataReader record)
         {
             // The single tax carries only its code, which may be null.
-            var product = new Product
+            return new Product
             {
                 PLU = record.GetInt32(0),
                 Name = record.GetString(1),
                 Taxes = new TaxList(new[] { new Tax { Code = record.GetNullableString(2) } }),
                 Price = record.GetDecimal(3),
             };
-
-            return product;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Brinevex.Storage.Local.Data.RowMappers
         public ProductGroup Map(SQLiteDataReader record)
         {
             // A NULL parent leaves Group null, and a NULL image column gives a null Image.
-            var result = new ProductGroup()
+            return new ProductGroup()
             {
                 Id = record.GetValue(0),
                 Name = record.GetString(1),
@@ -25,8 +25,6 @@ namespace Brinevex.Storage.Local.Data.RowMappers
                 Image = !record.IsDBNull(4) ? record[4] as byte[] : null,
                 Rank = record.GetInt32(5),
             };
-
-            return result;
         }
     }
 }
