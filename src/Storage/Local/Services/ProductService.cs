@@ -326,7 +326,7 @@ namespace Brinevex.Storage.Local.Services
             catch (SQLiteException ex)
             {
                 // Handle foreigin key constraint failures 
-                if (ex.ErrorCode == 19)
+                if (ex.ErrorCode == (int)SQLiteErrorCode.Constraint)
                 {
                     throw new DataViolationException();
                 }
@@ -357,7 +357,7 @@ namespace Brinevex.Storage.Local.Services
             catch (SQLiteException ex)
             {
                 // Handle foreigin key constraint failures 
-                if (ex.ErrorCode == 19)
+                if (ex.ErrorCode == (int)SQLiteErrorCode.Constraint)
                 {
                     throw new DataViolationException();
                 }
@@ -515,7 +515,7 @@ namespace Brinevex.Storage.Local.Services
             }
             catch (SQLiteException ex)
             {
-                if (ex.ErrorCode == 19)
+                if (ex.ErrorCode == (int)SQLiteErrorCode.Constraint)
                 {
                     throw new DataViolationException("Cannot set duplicate taxes on product.");
                 }

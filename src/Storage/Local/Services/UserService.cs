@@ -171,7 +171,7 @@ namespace Brinevex.Storage.Local.Services
             }
             catch (SQLiteException exception)
             {
-                if (exception.ErrorCode == 19)
+                if (exception.ErrorCode == (int)SQLiteErrorCode.Constraint)
                 {
                     throw new DataViolationException();
                 }
