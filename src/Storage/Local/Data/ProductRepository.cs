@@ -309,7 +309,7 @@ namespace Brinevex.Storage.Local.Data
             {
                 // Except and Any rely on Barcode equality. Stored rows found here are the ones the
                 // product no longer has.
-                List<Barcode> existing = existingBarcodes.Except(product.Barcodes).ToList();
+                List<Barcode> barcodesToDelete = existingBarcodes.Except(product.Barcodes).ToList();
 
 
                 var distinctBarcodes = existingBarcodes.Select(x => x.Value).Distinct();
@@ -327,7 +327,7 @@ namespace Brinevex.Storage.Local.Data
                         if (hash.Contains(barcode.Value))
                         {
                             // Duplication found
-                            existing.Add(barcode);
+                            barcodesToDelete.Add(barcode);
                         }
                         else
                         {
@@ -336,7 +336,7 @@ namespace Brinevex.Storage.Local.Data
                     }
                 }
 
-                foreach (Barcode item in existing)
+                foreach (Barcode item in barcodesToDelete)
                 {
                     connector.Execute(DELETE_BARCODE_BY_ID, SQLiteQueryParameter.Single("Id", item.Id), connection);
                 }
