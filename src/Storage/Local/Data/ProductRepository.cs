@@ -309,7 +309,7 @@ namespace Brinevex.Storage.Local.Data
             {
                 // Except and Any rely on Barcode equality. Stored rows found here are the ones the
                 // product no longer has.
-                List<Barcode> existing = existingBarcodes.Except(product.Barcodes).ToList();
+                List<Barcode> barcodesToDelete = existingBarcodes.Except(product.Barcodes).ToList();
 
 
                 var distinctBarcodes = existingBarcodes.Select(x => x.Value).Distinct();
@@ -327,7 +327,7 @@ namespace Brinevex.Storage.Local.Data
                         if (hash.Contains(barcode.Value))
                         {
                             // Duplication found
-                            existing.Add(barcode);
+                            barcodesToDelete.Add(barcode);
                         }
                         else
                         {
@@ -336,7 +336,7 @@ namespace Brinevex.Storage.Local.Data
                     }
                 }
 
-                foreach (Barcode item in existing)
+                foreach (Barcode item in barcodesToDelete)
                 {
                     connector.Execute(DELETE_BARCODE_BY_ID, SQLiteQueryParameter.Single("Id", item.Id), connection);
                 }
@@ -729,11 +729,11 @@ namespace Brinevex.Storage.Local.Data
                                 queryParameters.Add(new SQLiteQueryParameter("Rank", product.Rank));
                                 queryParameters.Add(new SQLiteQueryParameter("LastPurchasePrice", product.Cost));
 
-                                long rows = 0;
+                                long rowId = 0;
 
-                                connector.Execute(INSERT_PRODUCT, queryParameters, connection, out rows);
+                                connector.Execute(INSERT_PRODUCT, queryParameters, connection, out rowId);
 
-                                product.Id = rows;
+                                product.Id = rowId;
                                 
                                 // Add tax, barcodes
                                 AddProductTax(product, connector, connection);
@@ -878,9 +878,9 @@ namespace Brinevex.Storage.Local.Data
                                         new SQLiteQueryParameter("Rank", rank)});
         }
 
-        public void SetProductGroupRank(object productId, int rank)
+        public void SetProductGroupRank(object productGroupId, int rank)
         {
-            Execute(SET_GROUP_RANK, new[] { new SQLiteQueryParameter("Id", productId),
+            Execute(SET_GROUP_RANK, new[] { new SQLiteQueryParameter("Id", productGroupId),
                                         new SQLiteQueryParameter("Rank", rank)});
         }
 
