@@ -28,7 +28,7 @@ namespace Brinevex.Networking.Services
 
         private CounterRepository counterRepository = new CounterRepository();
 
-        private DocumentTypeRespository documentTypeRespository = new DocumentTypeRespository();
+        private DocumentTypeRepository documentTypeRepository = new DocumentTypeRepository();
 
         private IEnumerable<DocumentCategory> _documentCategories;
 
@@ -280,7 +280,7 @@ namespace Brinevex.Networking.Services
         {
             if (_documentCategories == null)
             {
-                _documentCategories = documentTypeRespository.GetDocumentCategories();
+                _documentCategories = documentTypeRepository.GetDocumentCategories();
             }
 
             return _documentCategories;
@@ -312,7 +312,7 @@ namespace Brinevex.Networking.Services
         {
             if (documentTypes == null)
             {
-                documentTypes = documentTypeRespository.All();
+                documentTypes = documentTypeRepository.All();
             }
 
             return documentTypes;

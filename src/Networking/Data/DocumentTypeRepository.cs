@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Brinevex.Networking.Data
 {
-    public class DocumentTypeRespository : EntityRepository<DocumentType>
+    public class DocumentTypeRepository : EntityRepository<DocumentType>
     {
         static readonly DocumentTypeRowMapper documentTypeRowMapper = new DocumentTypeRowMapper();
         static readonly DocumentCategoryExtractor documentCategoryExtractor = new DocumentCategoryExtractor();
