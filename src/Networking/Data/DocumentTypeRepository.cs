@@ -1,6 +1,5 @@
 using Brinevex.Data;
 
-using S = System;
 using Brinevex.Networking.Data.RowMappers;
 using Brinevex.Pos.Core.Models;
 using System.Collections.Generic;
@@ -17,7 +16,7 @@ namespace Brinevex.Networking.Data
         /// adding or removing a column shifts every later field. The inner joins drop any document
         /// type whose category or warehouse row is missing.
         /// </summary>
-        static readonly string SELECT_DOCUMENT_TYPES = string.Format(@"SELECT T.Id, 
+        static readonly string SELECT_DOCUMENT_TYPES = @"SELECT T.Id, 
                                                                         T.Name, 
                                                                         T.Code, 
                                                                         T.StockDirection,
@@ -32,7 +31,7 @@ namespace Brinevex.Networking.Data
                                                                         T.LanguageKey 
                                                                 FROM    DocumentType T 
                                                                         INNER JOIN DocumentCategory C ON C.Id = T.DocumentCategoryId
-                                                                        INNER JOIN Warehouse W ON T.WarehouseId = W.Id");
+                                                                        INNER JOIN Warehouse W ON T.WarehouseId = W.Id";
 
         /// <summary>
         /// Returns only document types that have both a category and a warehouse; rows come in
