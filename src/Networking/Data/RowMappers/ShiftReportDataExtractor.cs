@@ -17,13 +17,13 @@ namespace Brinevex.Networking.Data.RowMappers
 
             while (reader.Read())
             {
-                object expenseGroupId = reader.GetValue(0);
+                object userId = reader.GetValue(0);
 
                 ShiftReport data = null;
 
-                if (groups.ContainsKey(expenseGroupId))
+                if (groups.ContainsKey(userId))
                 {
-                    data = groups[expenseGroupId];
+                    data = groups[userId];
                 }
                 else
                 {
@@ -32,14 +32,14 @@ namespace Brinevex.Networking.Data.RowMappers
                     // User names come from the first row of each user only.
                     data.User = new User()
                     {
-                        Id = expenseGroupId,
+                        Id = userId,
                         FirstName = reader.GetNullableString(1),
                         LastName = reader.GetNullableString(2),
                     };
 
                     data.Payments = new List<Payment>();
 
-                    groups.Add(expenseGroupId, data);
+                    groups.Add(userId, data);
                 }
 
                 data.Payments.Add(new Payment(
