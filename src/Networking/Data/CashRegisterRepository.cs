@@ -7,7 +7,7 @@ namespace Brinevex.Networking.Data
     {
         private static readonly string SELECT_ALL = "SELECT Id, Name FROM CashRegister";
         private static readonly string UPDATE = "UPDATE CashRegister SET Name=@Name WHERE Id=@Id";
-        private static readonly string COUNT_CASH_REGISTSERS = "SELECT COUNT(*) FROM CashRegister";
+        private static readonly string COUNT_CASH_REGISTERS = "SELECT COUNT(*) FROM CashRegister";
 
         protected override string SelectQueryString
         {
@@ -35,7 +35,7 @@ namespace Brinevex.Networking.Data
         /// </summary>
         public bool HasMultipleCashRegisters()
         {
-            return Get<int>(COUNT_CASH_REGISTSERS) > 1;
+            return Get<int>(COUNT_CASH_REGISTERS) > 1;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Brinevex.Networking.Data
         /// arguments returns no rows, and passing 1 for both returns customers and suppliers
         /// together.
         /// </summary>
-        private readonly static string GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPLIER_FLAG = _SELECT_COLUMNS + " WHERE C.IsEnabled=1 AND ((@IsCustomer=1 AND C.IsCustomer=@IsCustomer) OR (@IsSupplier =1 AND C.IsSupplier=@IsSupplier)) ORDER BY C.Name";
+        private readonly static string GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPPLIER_FLAG = _SELECT_COLUMNS + " WHERE C.IsEnabled=1 AND ((@IsCustomer=1 AND C.IsCustomer=@IsCustomer) OR (@IsSupplier =1 AND C.IsSupplier=@IsSupplier)) ORDER BY C.Name";
 
         private readonly static string GET_CUSTOMER_BY_ID = _SELECT_COLUMNS + " WHERE C.Id=@id";
 
@@ -298,7 +298,7 @@ namespace Brinevex.Networking.Data
 
         public IEnumerable<Pos.Core.Models.Customer> GetEnabledCustomers(bool suppliers, bool customers)
         {
-            return GetList(GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPLIER_FLAG, 
+            return GetList(GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPPLIER_FLAG, 
                 new[]
                 {
                     new QueryParameter("IsCustomer", customers ? 1 : 0),

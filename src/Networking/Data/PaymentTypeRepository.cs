@@ -25,7 +25,7 @@ namespace Brinevex.Networking.Data
 
         private static readonly string UPDATE = "UPDATE PaymentType SET Name=@Name, Code=@Code, IsCustomerRequired=@IsCustomerRequired, IsFiscal=@IsFiscal, IsChangeAllowed=@IsChangeAllowed, Ordinal=@Ordinal, IsEnabled=@IsEnabled, IsQuickPayment=@IsQuickPayment, OpenCashDrawer=@OpenCashDrawer, ShortcutKey=@ShortcutKey, MarkAsPaid=@MarkAsPaid WHERE Id=@Id";
 
-        private static readonly string SELECT_PAYMENT_TYPE_BY_SHORTUCT_KEY = String.Concat(_COLUMNS, " WHERE ShortcutKey = @ShortcutKey");
+        private static readonly string SELECT_PAYMENT_TYPE_BY_SHORTCUT_KEY = String.Concat(_COLUMNS, " WHERE ShortcutKey = @ShortcutKey");
 
         private static readonly PaymentTypeRowMapper paymentTypeRowMapper = new PaymentTypeRowMapper();
 
@@ -82,7 +82,7 @@ namespace Brinevex.Networking.Data
         /// </summary>
         public PaymentType GetByShortcutKey(string shortcutKey)
         {
-            return Get(SELECT_PAYMENT_TYPE_BY_SHORTUCT_KEY, QueryParameter.Single("ShortcutKey", shortcutKey), paymentTypeRowMapper);
+            return Get(SELECT_PAYMENT_TYPE_BY_SHORTCUT_KEY, QueryParameter.Single("ShortcutKey", shortcutKey), paymentTypeRowMapper);
         }
     }
 }
