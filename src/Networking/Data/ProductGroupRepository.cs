@@ -4,7 +4,6 @@ using Brinevex.Networking.Data.RowMappers;
 using Brinevex.Pos.Core.Models;
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
@@ -106,12 +105,12 @@ namespace Brinevex.Networking.Data
             {
                 conn.Open();
 
-                using (IDbTransaction tran = conn.BeginTransaction())
+                using (var tran = conn.BeginTransaction())
                 { 
                     logger.Debug($"Deleting product group {id}");
                     try
                     {
-                        connector.Execute(DELETE_GROUP_BY_ID, QueryParameter.Single("Id", id), tran as SqlTransaction);
+                        connector.Execute(DELETE_GROUP_BY_ID, QueryParameter.Single("Id", id), tran);
                         logger.Debug("Product group deleted.");
 
 
@@ -119,10 +118,10 @@ namespace Brinevex.Networking.Data
                         // in ParentGroupId, so the walk can still find them. Each id is deleted
                         // while the walk is still under way, and deletes and lookups share one
                         // transaction so they see each other's changes.
-                        foreach (long childId in GetChildGroups(id, connector, tran as SqlTransaction))
+                        foreach (long childId in GetChildGroups(id, connector, tran))
                         {
                             logger.Debug($"Deleting child product group with id {childId}.");
-                            connector.Execute(DELETE_GROUP_BY_ID, QueryParameter.Single("Id", childId), tran as SqlTransaction);
+                            connector.Execute(DELETE_GROUP_BY_ID, QueryParameter.Single("Id", childId), tran);
                             logger.Debug("Child product group deleted.");
                         }
 
@@ -157,11 +156,11 @@ namespace Brinevex.Networking.Data
 
                 // The helper's update runs inside this transaction and is committed only if it
                 // does not throw.
-                using (IDbTransaction tran = conn.BeginTransaction())
+                using (var tran = conn.BeginTransaction())
                 {
                     try
                     {
-                        ProductGroupHelper.Update(group, connector, tran as SqlTransaction);
+                        ProductGroupHelper.Update(group, connector, tran);
 
                         tran.Commit();
                     }

@@ -471,8 +471,8 @@ namespace Brinevex.Networking.Data
             // all key on product.Id.
             product.Id = insertedProductId;
 
-            AddProductTax((Product)product, connector, transaction);
-            AddBarcodes((Product)product, connector, transaction);
+            AddProductTax(product, connector, transaction);
+            AddBarcodes(product, connector, transaction);
             AddComments(product, connector, transaction);
 
             return insertedProductId;
@@ -748,8 +748,8 @@ namespace Brinevex.Networking.Data
                                     // InsertProductInternal. Imported products get no
                                     // ProductComment rows, and updated products keep the comments
                                     // they already had.
-                                    AddProductTax((Product)product, connector, transaction);
-                                    AddBarcodes((Product)product, connector, transaction);
+                                    AddProductTax(product, connector, transaction);
+                                    AddBarcodes(product, connector, transaction);
 
                                     result.NumberOfCreatedProducts++;
                                 }

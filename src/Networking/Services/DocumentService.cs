@@ -361,7 +361,7 @@ namespace Brinevex.Networking.Services
 
         public int GetDefaultSalesDocumentCounter()
         {
-            return Convert.ToInt32(counterRepository.GetValue(GetCounterKey(GetDefaultDocumentType(), DateTime.Today)));
+            return counterRepository.GetValue(GetCounterKey(GetDefaultDocumentType(), DateTime.Today));
         }
 
         public void SaveDefaultDocumentCounter(int counter)

@@ -211,18 +211,17 @@ namespace Brinevex.Networking.Services
         }
 
         /// <summary>
-        /// Depth-first walk of all descendant group Ids; ids are assumed to be boxed longs,
-        /// otherwise the cast throws.
+        /// Depth-first walk of all descendant group Ids.
         /// </summary>
         private IEnumerable<long> GetChildGroupIds(object uid)
         {
             foreach (var id in productGroupRepository.GetChildGroupIds(uid))
             {
-                yield return (long)id;
+                yield return id;
 
                 foreach(var c in GetChildGroupIds(id))
                 {
-                    yield return (long)c;
+                    yield return c;
                 }
             }
         }
