@@ -17,10 +17,10 @@ namespace Brinevex.Networking.Data
         static readonly ILogger logger = LoggerFactory.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         static readonly DocumentExtractor documentExtractor = new DocumentExtractor();
-        static readonly Data.RowMappers.ShiftReportDataExtractor shiftReportExtractor = new Data.RowMappers.ShiftReportDataExtractor();
-        static readonly Data.RowMappers.PaymentRowMapper paymentRowMapper = new Data.RowMappers.PaymentRowMapper();
-        static readonly Data.RowMappers.EntityDateRowMapper entityDateRowMapper = new Data.RowMappers.EntityDateRowMapper();
-        static readonly Data.RowMappers.TaxAmountRowMapper taxAmountRowMapper = new Data.RowMappers.TaxAmountRowMapper();
+        static readonly ShiftReportDataExtractor shiftReportExtractor = new ShiftReportDataExtractor();
+        static readonly PaymentRowMapper paymentRowMapper = new PaymentRowMapper();
+        static readonly EntityDateRowMapper entityDateRowMapper = new EntityDateRowMapper();
+        static readonly TaxAmountRowMapper taxAmountRowMapper = new TaxAmountRowMapper();
 
         /// <summary>
         /// Column order is positional: the document extractor reads these by index, so inserting,
