@@ -108,13 +108,11 @@ namespace Brinevex.Networking.Data
         /// </summary>
         public void Update(User user)
         {
-            string password = user.Password;
-
             // The check runs only when a new password is supplied, matching the null rule in
             // UPDATE_USER.
             if (user.Password != null)
             {
-                ValidatePassword(user.Id, password);
+                ValidatePassword(user.Id, user.Password);
             }
 
             this.Execute(UPDATE_USER,
