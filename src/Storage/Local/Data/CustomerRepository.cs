@@ -54,7 +54,7 @@ namespace Brinevex.Storage.Local.Data
         /// The two flags are bound as 1 or 0 so they compare directly with the stored IsCustomer
         /// and IsSupplier columns. Disabled rows are always left out.
         /// </summary>
-        private static readonly string GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPLIER_FLAG = _SELECT_COLUMNS + @" WHERE C.IsEnabled=1 AND ((:IsCustomer=1 AND C.IsCustomer=:IsCustomer) || (:IsSupplier =1 AND C.IsSupplier=:IsSupplier)) ORDER BY C.Name";
+        private static readonly string GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPPLIER_FLAG = _SELECT_COLUMNS + @" WHERE C.IsEnabled=1 AND ((:IsCustomer=1 AND C.IsCustomer=:IsCustomer) || (:IsSupplier =1 AND C.IsSupplier=:IsSupplier)) ORDER BY C.Name";
         private static readonly string GET_CUSTOMER_BY_ID = _SELECT_COLUMNS + @" WHERE C.Id=:id";
         private static readonly string INSERT_CUSTOMER = @"INSERT INTO Customer ( Code, Name, TaxNumber, StreetName, AdditionalStreetName, BuildingNumber, PlotIdentification, CitySubdivisionName, PostalCode, City, CountrySubentity, CountryId, Email, PhoneNumber, IsEnabled, IsCustomer, IsSupplier, DueDatePeriod, IsTaxExempt, DateCreated, DateUpdated ) VALUES ( :Code, :Name, :TaxNumber, :StreetName, :AdditionalStreetName, :BuildingNumber, :PlotIdentification, :CitySubdivisionName, :PostalCode, :City, :CountrySubentity, :CountryId, :Email, :PhoneNumber, :IsEnabled, :IsCustomer, :IsSupplier, :DueDatePeriod, :IsTaxExempt, :CurrentDate, :CurrentDate );";
 
@@ -213,7 +213,7 @@ namespace Brinevex.Storage.Local.Data
 
         public IEnumerable<Customer> GetEnabledCustomers(bool suppliers, bool customers)
         {
-            return GetList<Customer>(GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPLIER_FLAG, new[] {
+            return GetList<Customer>(GET_ALL_ENABLED_CUSTOMERS_BY_CUSTOMER_AND_SUPPLIER_FLAG, new[] {
                 new SQLiteQueryParameter("IsCustomer", customers ? 1 : 0),
                 new SQLiteQueryParameter("IsSupplier", suppliers ? 1 : 0)
             }, customerRowMapper);

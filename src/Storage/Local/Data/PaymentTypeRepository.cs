@@ -24,7 +24,7 @@ namespace Brinevex.Storage.Local.Data
         /// COLLATE NOCASE makes the lookup ignore letter case, so "f2" and "F2" find the same
         /// payment type.
         /// </summary>
-        private static readonly string SELECT_PAYMENT_TYPE_BY_SHORTUCT_KEY = _COLUMNS + " WHERE ShortcutKey = :ShortcutKey COLLATE NOCASE";
+        private static readonly string SELECT_PAYMENT_TYPE_BY_SHORTCUT_KEY = _COLUMNS + " WHERE ShortcutKey = :ShortcutKey COLLATE NOCASE";
 
         private static readonly PaymentTypeRowMapper paymentTypeRowMapper = new PaymentTypeRowMapper();
 
@@ -86,7 +86,7 @@ namespace Brinevex.Storage.Local.Data
         /// </summary>
         public PaymentType GetByShortcutKey(string shortcutKey)
         {
-            return Get(SELECT_PAYMENT_TYPE_BY_SHORTUCT_KEY,
+            return Get(SELECT_PAYMENT_TYPE_BY_SHORTCUT_KEY,
                 SQLiteQueryParameter.Single("ShortcutKey", shortcutKey), paymentTypeRowMapper);
         }
     }
