@@ -219,9 +219,9 @@ namespace Brinevex.Networking.Services
             {
                 yield return id;
 
-                foreach(var c in GetChildGroupIds(id))
+                foreach(var descendantId in GetChildGroupIds(id))
                 {
-                    yield return c;
+                    yield return descendantId;
                 }
             }
         }
